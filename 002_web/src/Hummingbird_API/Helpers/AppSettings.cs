@@ -1,0 +1,7 @@
+namespace API.Helpers
+{
+    public class AppSettings
+    {
+        public string Secret { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+using API.Interfaces;
+
+namespace API.Services.Payload
+{
+    public class ExtenderHealthStatusChanged : IMessagePayload
+    {
+        public string ExtenderId { get; set; }
+        [JsonIgnoreAttribute] public string Event => "ExtenderHealthStatusChanged";
+    }
+}

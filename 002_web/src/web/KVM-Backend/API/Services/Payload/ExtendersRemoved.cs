@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using API.Interfaces;
+
+namespace API.Services.Payload
+{
+    public class ExtendersRemoved : IMessagePayload
+    {
+        public List<string> ExtenderIds { get; set; }
+        [JsonIgnoreAttribute] public string Event => "ExtendersRemoved";
+    }
+}

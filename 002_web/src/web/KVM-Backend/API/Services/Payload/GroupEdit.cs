@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+using API.Interfaces;
+
+namespace API.Services.Payload
+{
+    public class GroupEdit : IMessagePayload
+    {
+        public string GroupId { get; set; }
+        [JsonIgnoreAttribute] public string Event => "GroupEdit";
+    }
+}
