@@ -1,5 +1,4 @@
 using API.Interfaces.RoleBased;
-using API.Models.Departments;
 using API.Models.Groups;
 using API.Models.Users;
 using AutoMapper;
@@ -14,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using static KVM.Protocol.PermissionSystem.Department;
 using Group = API.Models.Groups.Group;
 using User = API.Models.Users.User;
 using RuntimeGroup = KVM.Protocol.PermissionSystem.Group;

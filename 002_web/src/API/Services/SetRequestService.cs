@@ -4,7 +4,7 @@ using KVM.Protocol;
 using KVM.Protocol.Classes.Extender;
 using KVM.Protocol.Classes.Features;
 using KVM.Protocol.Classes.Extender.UVX;
-using KVM.Utilities;
+using EnumCollection = KVM.Protocol.EnumCollection;
 using log4net;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -136,7 +136,7 @@ namespace API.Services
 
         public IActionResult AddExtenders(JsonUser jsonUser)
         {
-            if (KvmProtocol.GlobalSettings.Current.APIAdvancedMode)
+            if (GlobalSettings.Current.APIAdvancedMode)
             {
                 return new ConflictObjectResult("ApiAdvancedmode is enabled");
             }
@@ -162,7 +162,7 @@ namespace API.Services
 
         public IActionResult AddFavExtenders(JsonUser jsonUser)
         {
-            if (KvmProtocol.GlobalSettings.Current.APIAdvancedMode)
+            if (GlobalSettings.Current.APIAdvancedMode)
             {
                 return new ConflictObjectResult("ApiAdvancedmode is enabled");
             }
@@ -216,6 +216,11 @@ namespace API.Services
             Startup.debugUser.isAdmin = true;
 
             return new OkResult();
+        }
+
+        public KVM.Protocol.PermissionSystem.User GetById(int id)
+        {
+            return KVM.Protocol.PermissionSystem.User.GetById(id);
         }
 
         public IActionResult GetAll()

@@ -34,11 +34,13 @@ namespace API.Services
 		{
 		}
 
+		public System.Collections.ObjectModel.ObservableCollection<BaseKvmExtender> AssociatedExtenders => KvmProtocol.ExtenderManager.AssociatedExtenders;
+
 		public IActionResult AddMultiheadGroup(JsonMultiheadGroup jsonMultiheadGroup, string username)
 		{
 			try
 			{
-				MultiheadGroup.MultiheadGroupType multiheadGroupType;
+				Database.Model.MultiheadGroupType multiheadGroupType;
 				bool parsed = Enum.TryParse(jsonMultiheadGroup.type, out multiheadGroupType);
 				if (!parsed)
 				{
@@ -63,7 +65,7 @@ namespace API.Services
 							return new BadRequestObjectResult("ExtenderId was null");
 						}
 
-						if ((ext.IsRemote && multiheadGroupType == MultiheadGroup.MultiheadGroupType.Remote) || (!ext.IsRemote && multiheadGroupType == MultiheadGroup.MultiheadGroupType.Local))
+						if ((ext.IsRemote && multiheadGroupType == Database.Model.MultiheadGroupType.Remote) || (!ext.IsRemote && multiheadGroupType == Database.Model.MultiheadGroupType.Local))
 						{
 							multiheadGroup.Extenders.Add(ext);
 						}
@@ -99,8 +101,8 @@ namespace API.Services
 										extender.MultiheadGroup = null;
 									}
 									//Remove if type doesnt match
-									if ((!extender.IsRemote && multiheadGroupType == MultiheadGroup.MultiheadGroupType.Remote) ||
-										(extender.IsRemote && multiheadGroupType == MultiheadGroup.MultiheadGroupType.Local))
+									if ((!extender.IsRemote && multiheadGroupType == Database.Model.MultiheadGroupType.Remote) ||
+										(extender.IsRemote && multiheadGroupType == Database.Model.MultiheadGroupType.Local))
 									{
 										multiheadGroup.Extenders.Remove(extender);
 										MultiheadGroup.DeleteExtenderIndicesFromDatabase(extender, multiheadGroup);
@@ -120,7 +122,7 @@ namespace API.Services
 								//Add if not already there
 								if (!multiheadGroup.Extenders.Contains(extender))
 								{
-									if ((extender.IsRemote && multiheadGroupType == MultiheadGroup.MultiheadGroupType.Remote) || (!extender.IsRemote && multiheadGroupType == MultiheadGroup.MultiheadGroupType.Local))
+									if ((extender.IsRemote && multiheadGroupType == Database.Model.MultiheadGroupType.Remote) || (!extender.IsRemote && multiheadGroupType == Database.Model.MultiheadGroupType.Local))
 									{
 										multiheadGroup.Extenders.Add(extender);
 										MultiheadGroup.AddOrUpdateDatabase(multiheadGroup);

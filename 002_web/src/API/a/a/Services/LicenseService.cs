@@ -148,8 +148,8 @@ namespace API.Services
         {
             try
             {
-                string directory = @"C:\Users\user\Documents\";
-                string fullPath = @"";
+                string directory = GlobalSettings.GetSettingsFilePath();
+                string fullPath = GlobalSettings.GetSettingsFilePath("hardwareLicenseRequest.json");
 
                 var options = new JsonSerializerOptions
                 {

@@ -1,5 +1,4 @@
 using API.Interfaces;
-using API.IPC;
 using API.Models;
 using API.Services;
 using API.Services.Payload;

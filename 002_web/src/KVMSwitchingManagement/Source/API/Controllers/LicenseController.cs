@@ -8,7 +8,6 @@ using API.Interfaces;
 using API.Models.Groups;
 using API.Models;
 using API.Services.Payload;
-using static API.Helpers.Logging;
 using Microsoft.AspNetCore.Hosting;
 
 namespace API.Controllers

@@ -1,4 +1,3 @@
-using KVM.Protocol.Interfaces;
 using System.Collections.Generic;
 
 namespace API.Models

@@ -1,4 +1,3 @@
-using API.DtoInterfaces;
 using KVM.Protocol;
 
 

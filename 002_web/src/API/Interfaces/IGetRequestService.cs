@@ -1,0 +1,14 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace API.Interfaces
+{
+    public interface IGetRequestService
+    {
+        IActionResult GetRequest();
+        IActionResult GetRequestDestination(string id);
+        IActionResult GetRequestMGSSetup(string id);
+        IActionResult GetRequestMVCSetup(string id);
+        IActionResult GetRequestSetting(string id);
+        IActionResult GetRequestStatus(ulong extenderID);
+    }
+}

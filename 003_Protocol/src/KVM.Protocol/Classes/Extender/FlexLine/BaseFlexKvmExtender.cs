@@ -1,0 +1,6 @@
+namespace KVM.Protocol.Classes.Extender.FlexLine
+{
+    public class BaseFlexKvmExtender : BaseKvmExtender
+    {
+    }
+}

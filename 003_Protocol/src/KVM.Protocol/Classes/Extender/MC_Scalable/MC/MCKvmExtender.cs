@@ -1,0 +1,6 @@
+namespace KVM.Protocol.Classes.Extender.MC_Scalable.MC
+{
+    public class MCKvmExtender : BaseKvmExtender
+    {
+    }
+}
