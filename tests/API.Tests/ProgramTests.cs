@@ -138,6 +138,12 @@ namespace API.Tests
         }
 
         [Fact]
+        public void SwitchTestWithoutExtendersHasNothingToSwitch()
+        {
+            Assert.Contains("Nothing to switch", backend.Post("GlobalSettings/switchTest").Body);
+        }
+
+        [Fact]
         public void DebugMakesTheDebugUserAdmin()
         {
             Assert.Equal(HttpStatusCode.OK, backend.Post("Users/debug").Status);

@@ -239,12 +239,26 @@ namespace KVM.Protocol.Classes.Extender
                 MulticastGroup group = channel == DestinationChannel.Video ? local.MulticastGroup : channel == DestinationChannel.Video1 ? local.MulticastGroupVideo1 : null;
                 group?.PassiveExtenders.Add(this);
                 uint address = group != null ? BitConverter.ToUInt32(group.McAddress.GetAddressBytes(), 0) : localAddress;
-                Send(new SetRequestDestinationCommand { Channel = channel, DestinationIP = address, PartnerID = local.ExtenderID.Value });
+                Send(new SetRequestDestinationCommand { Channel = InputFor(channel), DestinationIP = address, PartnerID = local.ExtenderID.Value });
                 if (group == null)
                 {
                     local.Send(new SetRequestDestinationCommand { Channel = channel, DestinationIP = remoteAddress, PartnerID = ExtenderID.Value });
                 }
             }
+        }
+
+        /// <summary>The remote's video input for a local's video output: crossed when the remote takes only the other one.</summary>
+        private DestinationChannel InputFor(DestinationChannel output)
+        {
+            if (output == DestinationChannel.Video && ConnectChanelVideo1 && !ConnectChanelVideo)
+            {
+                return DestinationChannel.Video1;
+            }
+            if (output == DestinationChannel.Video1 && ConnectChanelVideo && !ConnectChanelVideo1)
+            {
+                return DestinationChannel.Video;
+            }
+            return output;
         }
 
         protected void Leave(BaseKvmExtender local)
