@@ -34,6 +34,8 @@ namespace Database
             modelBuilder.Entity<Extender>().Property(e => e.Id).ValueGeneratedNever();
             modelBuilder.Entity<Group>().HasMany(g => g.Extenders).WithMany();
             modelBuilder.Entity<User>().HasMany(u => u.Groups).WithMany(g => g.Users);
+            modelBuilder.Entity<MultiheadGroup>().HasMany(g => g.Extenders).WithOne(e => e.MultiheadGroup).OnDelete(DeleteBehavior.Cascade);
+            modelBuilder.Entity<MouseGlideSwitchConfiguration>().HasMany(c => c.VirtualMonitors).WithOne(m => m.Configuration).OnDelete(DeleteBehavior.Cascade);
             modelBuilder.Entity<Scenario>().HasMany(s => s.Connections).WithOne().OnDelete(DeleteBehavior.Cascade);
             modelBuilder.Entity<User>().HasData(new User { Id = 1, Username = "admin", Password = "admin", Role = "UniversalAdmin" });
         }
