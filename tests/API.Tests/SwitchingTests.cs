@@ -36,10 +36,10 @@ namespace API.Tests
             return backend.Post("Switching/connections", new { sourceId = local, destinationIds = new[] { remote }, channels, monitorIds = new[] { monitor } });
         }
 
-        private ulong Partner(ulong remote, DestinationChannel channel)
+        /// <summary>Waits until the stand-in extender reports that partner on that channel.</summary>
+        private void AssertPartner(ulong partner, ulong extender, DestinationChannel channel)
         {
-            Backend.WaitFor(() => backend.Device(remote).Destinations.ContainsKey(channel));
-            return backend.Device(remote).Destinations[channel].PartnerID;
+            Backend.WaitFor(() => backend.Device(extender).Destinations.TryGetValue(channel, out var destination) && destination.PartnerID == partner);
         }
 
         [Fact]
@@ -49,8 +49,8 @@ namespace API.Tests
             ProgramTests.Receive(socket);
 
             Assert.Equal(HttpStatusCode.OK, Connect("1001", "2001").Status);
-            Assert.Equal(1001ul, Partner(2001, DestinationChannel.Video));
-            Assert.Equal(2001ul, Partner(1001, DestinationChannel.UsbHid));
+            AssertPartner(1001, 2001, DestinationChannel.Video);
+            AssertPartner(2001, 1001, DestinationChannel.UsbHid);
             Assert.StartsWith("239.1.0.", new IPAddress(backend.Device(2001).Destinations[DestinationChannel.Video].DestinationIP).ToString());
             Assert.Contains("\"LocalExtenderId\":\"1001\",\"RemoteExtenderId\":\"2001\"", ProgramTests.Receive(socket));
 
@@ -68,7 +68,7 @@ namespace API.Tests
         {
             Connect("1001", "2001");
             Connect("1002", "2001");
-            Backend.WaitFor(() => Partner(2001, DestinationChannel.Video) == 1002);
+            AssertPartner(1002, 2001, DestinationChannel.Video);
 
             var session = Backend.Json(backend.Get("Users/sessions").Body).EnumerateArray().Last(s => s.GetProperty("remoteExtenderName").GetString() == "easy-remote 2001");
             Assert.Equal("mx-local 1002", session.GetProperty("currentPartnerExtenderName").GetString());
@@ -83,7 +83,7 @@ namespace API.Tests
             var answer = backend.Post("Switching/connectionscrossover", new { sourceId = "1001", destinationIds = new[] { "2001" }, channels = new[] { "video" } });
             Assert.Equal(HttpStatusCode.OK, answer.Status);
 
-            Assert.Equal(1001ul, Partner(2001, DestinationChannel.Video1));
+            AssertPartner(1001, 2001, DestinationChannel.Video1);
             Assert.Contains("\"ConnectChanelVideo1\": true", backend.Get("Extenders/getExtenderInfo?id=2001").Body);
             Assert.Contains("\"ConnectChanelUSBHID\": false", backend.Get("Extenders/getExtenderInfo?id=1001").Body);
             backend.Post("Extenders/changesettings?id=1001", "{\"ConnectChanelUSBHID\":true,\"ConnectChanelAudio\":true}");
@@ -132,7 +132,7 @@ namespace API.Tests
 
             Assert.Contains("4 switches", backend.Post("GlobalSettings/switchTest").Body);
             Backend.WaitFor(() => backend.StubLog.ToString().Contains("[2002] disconnected"));
-            Assert.Equal(1001ul, Partner(2001, DestinationChannel.Video));
+            AssertPartner(1001, 2001, DestinationChannel.Video);
             Assert.Contains("\"VideoPartner\": null", backend.Get("Extenders/getExtenderInfo?id=2002").Body);
         }
     }
