@@ -398,8 +398,8 @@ namespace API.Services
                 Logger.Error("VirtualMachine was null");
                 return new NotFoundResult();
             }
-            VirtualMachineManager.DisconnectGwAndVirtualMachine(vm.VirtualMachineCredentials.Name);
             Logger.Debug("User: " + username + ", disconnected Gateway " + vm.Gateway.Id + " from virtual machine " + vm.VirtualMachineCredentials.Name);
+            VirtualMachineManager.DisconnectGwAndVirtualMachine(vm.VirtualMachineCredentials.Name);
             return new OkResult();
 
         }
