@@ -149,8 +149,8 @@ namespace Extender
                     return new[] { device.Status() };
                 case GetRequestDestinationCommand get:
                     Print(device, $"get destination {get.Channel}");
-                    device.Destinations.TryGetValue(get.Channel, out var destination);
-                    return new[] { new ResponseGetRequestDestinationCommand { DestinationChannel = get.Channel, DestinationIP = destination?.DestinationIP ?? 0 } };
+                    var destination = get.Channel == DestinationChannel.Unknown ? device.Destinations.Values.FirstOrDefault() : device.Destinations.GetValueOrDefault(get.Channel);
+                    return new[] { new ResponseGetRequestDestinationCommand { DestinationChannel = destination?.Channel ?? get.Channel, DestinationIP = destination?.DestinationIP ?? 0 } };
                 case GetRequestMvcSetupCommand get:
                     Print(device, $"get multiview window {get.Id}");
                     device.MultiviewWindows.TryGetValue(get.Id, out var window);

@@ -57,7 +57,7 @@ namespace API.Tests
             Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(1, "UniversalAdmin"));
             foreach (var id in Stub?.Devices.Keys ?? Enumerable.Empty<ulong>())
             {
-                WaitFor(() => Get("Extenders").Body.Contains($"\"{id}\""));
+                WaitFor(() => Get("Extenders/getIpForExtenders").Body.Contains($"\"{id}\""));
             }
         }
 

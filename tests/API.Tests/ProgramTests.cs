@@ -144,6 +144,16 @@ namespace API.Tests
         }
 
         [Fact]
+        public void AdvancedModeRoutesConflictWhileItIsOff()
+        {
+            Assert.Equal(HttpStatusCode.Conflict, backend.Get("Response").Status);
+            Assert.Equal(HttpStatusCode.Conflict, backend.Get("InformRequest").Status);
+            Assert.Equal(HttpStatusCode.Conflict, backend.Get("GetRequest/destination?id=101").Status);
+            Assert.Equal(HttpStatusCode.Conflict, backend.Post("SetRequest/login", new { Id = "101", IsLoggedIn = true, Username = "anna" }).Status);
+            Assert.Equal(HttpStatusCode.NotFound, backend.Get("GetRequest/status?id=101").Status);
+        }
+
+        [Fact]
         public void DebugMakesTheDebugUserAdmin()
         {
             Assert.Equal(HttpStatusCode.OK, backend.Post("Users/debug").Status);

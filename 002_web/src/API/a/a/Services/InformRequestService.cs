@@ -24,11 +24,11 @@ namespace API.Services
                 }
 
                 var returnItem = new List<InformRequest>();
-                var item = new InformRequest();
-                item.Paramaters = new List<string>();
 
                 foreach (var e in KvmProtocol.ExtenderManager.InformRequestForwardList)
                 {
+                    var item = new InformRequest();
+                    item.Paramaters = new List<string>();
                     item.DeviceId = e.DeviceID;
                     item.Name = e.GetType().Name;
 
@@ -80,11 +80,10 @@ namespace API.Services
                             item.Paramaters.Add(((InformRequestActionNotifyCommand)e).ActionParamLength.ToString());
                             break;
                     }
+                    returnItem.Add(item);
                 }
 
                 KvmProtocol.ExtenderManager.InformRequestForwardList.Clear();
-
-                returnItem.Add(item);
 
                 var settings = JsonConvert.SerializeObject(returnItem);
 
