@@ -45,11 +45,11 @@ namespace KVM.Protocol
 
         public ObservableCollection<BaseKvmExtender> AssociatedExtenders { get; } = new ObservableCollection<BaseKvmExtender>();
 
-        /// <summary>The inform requests received while APIAdvancedMode is on.</summary>
-        public List<InformRequestBaseCommand> InformRequestForwardList { get; } = new List<InformRequestBaseCommand>();
+        /// <summary>The inform requests received while APIAdvancedMode is on (enumerated as a snapshot while more arrive).</summary>
+        public ConcurrentQueue<InformRequestBaseCommand> InformRequestForwardList { get; } = new ConcurrentQueue<InformRequestBaseCommand>();
 
-        /// <summary>The responses received while APIAdvancedMode is on.</summary>
-        public List<ResponseBaseCommand> ResponseForwardList { get; } = new List<ResponseBaseCommand>();
+        /// <summary>The responses received while APIAdvancedMode is on (enumerated as a snapshot while more arrive).</summary>
+        public ConcurrentQueue<ResponseBaseCommand> ResponseForwardList { get; } = new ConcurrentQueue<ResponseBaseCommand>();
 
         /// <summary>Opens the socket on the chosen interface and starts the status broadcasts.</summary>
         public void Start()
@@ -217,11 +217,11 @@ namespace KVM.Protocol
             {
                 if (command is ResponseBaseCommand response)
                 {
-                    lock (ResponseForwardList) ResponseForwardList.Add(response);
+                    ResponseForwardList.Enqueue(response);
                 }
                 else
                 {
-                    lock (InformRequestForwardList) InformRequestForwardList.Add((InformRequestBaseCommand)command);
+                    InformRequestForwardList.Enqueue((InformRequestBaseCommand)command);
                 }
             }
         }
