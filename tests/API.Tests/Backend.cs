@@ -13,6 +13,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.WebSockets;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
@@ -116,6 +117,37 @@ namespace API.Tests
         }
 
         public DeviceState Device(ulong id) => Stub.Devices[id];
+
+        /// <summary>Runs the requests with the bearer token of that user, then goes back to the admin's.</summary>
+        public T As<T>(long userId, string role, Func<T> requests)
+        {
+            Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(userId, role));
+            try
+            {
+                return requests();
+            }
+            finally
+            {
+                Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(1, "UniversalAdmin"));
+            }
+        }
+
+        /// <summary>A websocket client of /ws that has read the id message.</summary>
+        public WebSocket ConnectWebSocket(out string idMessage)
+        {
+            var socket = Factory.Server.CreateWebSocketClient().ConnectAsync(new Uri(Factory.Server.BaseAddress, "ws"), CancellationToken.None).Result;
+            idMessage = Receive(socket);
+            return socket;
+        }
+
+        public WebSocket ConnectWebSocket() => ConnectWebSocket(out _);
+
+        public static string Receive(WebSocket socket)
+        {
+            var buffer = new byte[8192];
+            var result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), new CancellationTokenSource(10000).Token).Result;
+            return Encoding.ASCII.GetString(buffer, 0, result.Count);
+        }
 
         public static void WaitFor(Func<bool> condition, int seconds = 10)
         {

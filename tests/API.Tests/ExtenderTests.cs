@@ -63,13 +63,12 @@ namespace API.Tests
         [Fact]
         public void ChangedNameReachesTheExtenderTheDatabaseAndTheClients()
         {
-            var socket = backend.Factory.Server.CreateWebSocketClient().ConnectAsync(new Uri(backend.Factory.Server.BaseAddress, "ws"), CancellationToken.None).Result;
-            ProgramTests.Receive(socket);
+            var socket = backend.ConnectWebSocket();
 
             Assert.Equal(HttpStatusCode.OK, backend.Post("Extenders/changesettings?id=1001", "{\"Name\":\"Desk 1\",\"ConnectChanelSerial\":true}").Status);
             Assert.Equal("Desk 1", backend.Device(1001).Name);
             Assert.Equal("Desk 1", backend.Post("Extenders/getDataBaseNameById?id=1001").Body);
-            Assert.Contains("\"ExtenderId\":\"1001\"", ProgramTests.Receive(socket));
+            Assert.Contains("\"ExtenderId\":\"1001\"", Backend.Receive(socket));
             Assert.Contains("\"ConnectChanelSerial\": true", backend.Get("Extenders/getExtenderInfo?id=1001").Body);
             Assert.Equal(HttpStatusCode.NotFound, backend.Post("Extenders/changesettings?id=9999", "{\"Name\":\"x\"}").Status);
         }
@@ -141,10 +140,7 @@ namespace API.Tests
             backend.Post("RoleBased/assignextenderstogroup", new { ExtenderIDs = new[] { 1001, 2001 }, GroupID = group });
             backend.Delete("RoleBased/removeextendersfromgroup", new { ExtenderIDs = new[] { 2001 }, GroupID = group });
 
-            backend.Client.DefaultRequestHeaders.Authorization = new("Bearer", backend.Token(user, "User"));
-            var forUser = backend.Get("Extenders/getextendersforuser").Body;
-            backend.Client.DefaultRequestHeaders.Authorization = new("Bearer", backend.Token(1, "UniversalAdmin"));
-            Assert.Equal("[\"1001\"]", forUser);
+            Assert.Equal("[\"1001\"]", backend.As(user, "User", () => backend.Get("Extenders/getextendersforuser").Body));
             Assert.Equal(3, Backend.Json(backend.Get("Extenders/getextendersforuser").Body).GetArrayLength());
             Assert.Contains(Authority.GetGroups().Single(g => g.Id == -group).AllowedExtenders, e => e.Id == "1001");
 
@@ -175,7 +171,7 @@ namespace API.Tests
         {
             Assert.Equal(HttpStatusCode.MethodNotAllowed, backend.Delete("RoleBased/removeuserbyid?id=1").Status);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, backend.Post("RoleBased/editUser", new { Id = 1, Username = "admin", Role = "User" }).Status);
-            Assert.Equal(HttpStatusCode.Forbidden, SendAs("User", () => backend.Post("RoleBased/creategroup", new { Name = "x" })).Status);
+            Assert.Equal(HttpStatusCode.Forbidden, backend.As(99, "User", () => backend.Post("RoleBased/creategroup", new { Name = "x" })).Status);
         }
 
         [Fact]
@@ -185,10 +181,11 @@ namespace API.Tests
             var groupAdmin = Backend.Json(backend.Post("RoleBased/createuser", new { Username = "hall admin", Password = "pw", Role = "GroupAdmin" }).Body).GetProperty("id").GetInt64();
             backend.Post("RoleBased/assignuserstogroup", new { UserIDs = new[] { groupAdmin }, GroupID = group });
 
-            backend.Client.DefaultRequestHeaders.Authorization = new("Bearer", backend.Token(groupAdmin, "GroupAdmin"));
-            backend.Post("RoleBased/createuser", new { Username = "hall user", Password = "pw", Role = "User" });
-            var users = backend.Get("RoleBased/getusers").Body;
-            backend.Client.DefaultRequestHeaders.Authorization = new("Bearer", backend.Token(1, "UniversalAdmin"));
+            var users = backend.As(groupAdmin, "GroupAdmin", () =>
+            {
+                backend.Post("RoleBased/createuser", new { Username = "hall user", Password = "pw", Role = "User" });
+                return backend.Get("RoleBased/getusers").Body;
+            });
 
             Assert.Contains("hall user", users);
             Assert.DoesNotContain("\"admin\"", users);
@@ -207,19 +204,6 @@ namespace API.Tests
             Assert.Equal(HttpStatusCode.NotFound, backend.Delete("Users/removeuser?id=1").Status);
             Assert.Equal(HttpStatusCode.OK, backend.Delete($"Users/removeuser?id={id}").Status);
             Assert.Equal(HttpStatusCode.NotFound, backend.Delete($"Users/removeuser?id={id}").Status);
-        }
-
-        private (HttpStatusCode Status, string Body) SendAs(string role, Func<(HttpStatusCode, string)> request)
-        {
-            backend.Client.DefaultRequestHeaders.Authorization = new("Bearer", backend.Token(99, role));
-            try
-            {
-                return request();
-            }
-            finally
-            {
-                backend.Client.DefaultRequestHeaders.Authorization = new("Bearer", backend.Token(1, "UniversalAdmin"));
-            }
         }
     }
 
@@ -243,27 +227,20 @@ namespace API.Tests
         [Fact]
         public void SilentExtenderGoesInactiveIsLoadedInactiveAndIsDeleted()
         {
-            var socket = Connect();
+            var socket = backend.ConnectWebSocket();
             backend.Stub.Dispose();
-            Assert.Contains("\"Event\":\"ExtenderStatusChanged\"", ProgramTests.Receive(socket));
+            Assert.Contains("\"Event\":\"ExtenderStatusChanged\"", Backend.Receive(socket));
             Assert.Contains("\"Active\": false", backend.Get("Extenders/getExtenderInfo?id=5001").Body);
 
             backend.Restart();
             Assert.Contains("\"Active\": false", backend.Get("Extenders/getExtenderInfo?id=5001").Body);
             Assert.Equal("mc-local 5001", backend.Post("Extenders/getDataBaseNameById?id=5001").Body);
 
-            socket = Connect();
+            socket = backend.ConnectWebSocket();
             Assert.Equal(HttpStatusCode.OK, backend.Post("Extenders/deleteById?id=5001").Status);
-            Assert.Contains("\"Event\":\"ExtendersRemoved\"", ProgramTests.Receive(socket));
+            Assert.Contains("\"Event\":\"ExtendersRemoved\"", Backend.Receive(socket));
             Assert.Equal("[]", backend.Get("Extenders").Body);
             Assert.Equal("NoName", backend.Post("Extenders/getDataBaseNameById?id=5001").Body);
-        }
-
-        private WebSocket Connect()
-        {
-            var socket = backend.Factory.Server.CreateWebSocketClient().ConnectAsync(new Uri(backend.Factory.Server.BaseAddress, "ws"), CancellationToken.None).Result;
-            ProgramTests.Receive(socket);
-            return socket;
         }
     }
 }

@@ -44,12 +44,11 @@ namespace API.Tests
             byte[] exported = Export();
             Assert.Equal("SQLite format 3", Encoding.ASCII.GetString(exported, 0, 15));
             backend.Post($"Extenders/removemultiheadgroup?id={Backend.Json(Groups())[0].GetProperty("id").GetString()}");
-            var socket = backend.Factory.Server.CreateWebSocketClient().ConnectAsync(new Uri(backend.Factory.Server.BaseAddress, "ws"), CancellationToken.None).Result;
-            ProgramTests.Receive(socket);
+            var socket = backend.ConnectWebSocket();
 
             Assert.Equal(HttpStatusCode.OK, backend.Post("ImportExport/importdatabase", Backend.Form("Settings.swm", exported)).Status);
             Assert.Contains("\"name\":\"Pair\"", Groups());
-            Assert.Contains("\"Event\":\"DatabaseImported\"", ProgramTests.Receive(socket));
+            Assert.Contains("\"Event\":\"DatabaseImported\"", Backend.Receive(socket));
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(backend.Folder, "BackupBeforeUpdate")));
             using var db = new SwitchingManagerContext();
             Assert.Single(db.MultiheadGroups);

@@ -79,18 +79,11 @@ namespace API.Tests
         [Fact]
         public void WebsocketClientsGetTheirIdThenEvents()
         {
-            var socket = backend.Factory.Server.CreateWebSocketClient().ConnectAsync(new Uri(backend.Factory.Server.BaseAddress, "ws"), CancellationToken.None).Result;
-            Assert.Matches("^\\{\"Event\":\"id\",\"Data\":\"WebClient\\d+\"\\}$", Receive(socket));
+            var socket = backend.ConnectWebSocket(out string idMessage);
+            Assert.Matches("^\\{\"Event\":\"id\",\"Data\":\"WebClient\\d+\"\\}$", idMessage);
 
             backend.Post("GlobalSettings", new { ExtenderAutoAdd = true });
-            Assert.Contains("\"Event\":\"GlobalSettings\"", Receive(socket));
-        }
-
-        internal static string Receive(WebSocket socket)
-        {
-            var buffer = new byte[8192];
-            var result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), new CancellationTokenSource(10000).Token).Result;
-            return Encoding.ASCII.GetString(buffer, 0, result.Count);
+            Assert.Contains("\"Event\":\"GlobalSettings\"", Backend.Receive(socket));
         }
 
         [Fact]

@@ -37,10 +37,7 @@ namespace API.Tests
             Assert.Equal("1001", connection.GetProperty("localId").GetString());
             Assert.True(connection.GetProperty("connectVideo0").GetBoolean());
 
-            backend.Client.DefaultRequestHeaders.Authorization = new("Bearer", backend.Token(5, "User"));
-            var otherUser = backend.Get("Scenario").Body;
-            backend.Client.DefaultRequestHeaders.Authorization = new("Bearer", backend.Token(1, "UniversalAdmin"));
-            Assert.Equal("[]", otherUser);
+            Assert.Equal("[]", backend.As(5, "User", () => backend.Get("Scenario").Body));
         }
 
         [Fact]

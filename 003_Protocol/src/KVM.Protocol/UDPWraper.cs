@@ -35,7 +35,7 @@ namespace KVM.Protocol
         }
 
         /// <summary>The interface the manager works on: the one named in the settings, else loopback.</summary>
-        public static NetworkInterface GetChosenInterface()
+        internal static NetworkInterface GetChosenInterface()
         {
             var all = NetworkInterface.GetAllNetworkInterfaces();
             return all.FirstOrDefault(n => n.Id == GlobalSettings.Current.NetworkInterfaceName && GetIPFromInterface(n.Id) != null)
@@ -43,7 +43,7 @@ namespace KVM.Protocol
         }
 
         /// <summary>The chosen interface's IPv4 address and its directed broadcast address.</summary>
-        public static (IPAddress Address, IPAddress Broadcast) GetChosenAddress()
+        internal static (IPAddress Address, IPAddress Broadcast) GetChosenAddress()
         {
             var info = IPv4Addresses().First(x => x.Interface.Id == GetChosenInterface().Id).Address;
             byte[] address = info.Address.GetAddressBytes();

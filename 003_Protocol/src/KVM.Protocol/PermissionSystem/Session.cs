@@ -22,14 +22,14 @@ namespace KVM.Protocol.PermissionSystem
             get { lock (Sessions) return Sessions.ToList(); }
         }
 
-        public BaseKvmExtender Remote { get; }
+        private BaseKvmExtender Remote { get; }
         public string RemoteExtenderName => Remote.Name;
         public string CurrentPartnerExtenderName { get; private set; }
         public string SessionUserName { get; private set; } = string.Empty;
         public bool SessionClosed { get; private set; }
         public string ReasonforClosing { get; private set; } = string.Empty;
-        public DateTime Start { get; }
-        public DateTime? Stop { get; private set; }
+        private DateTime Start { get; }
+        private DateTime? Stop { get; set; }
         public string StartDateString => Start.ToString(DateFormat);
         public string StopDateString => Stop?.ToString(DateFormat) ?? string.Empty;
         public List<ExtenderSessionEntry> EntryHistory { get; } = new List<ExtenderSessionEntry>();

@@ -108,7 +108,7 @@ namespace KVM.Protocol.Classes.Extender
         public bool IsUvx => this is BaseUVXKvmExtender;
         public bool IsMultiviewSupported => IsRemote && this is IMultiviewExtender;
         public bool Active { get; private set; }
-        public DateTime LastSeen { get; private set; }
+        internal DateTime LastSeen { get; private set; }
 
         public ProductType ProductType => KvmExtenderManager.GetProductType(Hardware);
 
@@ -130,7 +130,7 @@ namespace KVM.Protocol.Classes.Extender
         public string UpdateInfoMessage { get; private set; }
         public UpdateStatus UpdateStatus { get; private set; }
 
-        public static string FormatVersion(uint version)
+        private static string FormatVersion(uint version)
         {
             return $"{version >> 24}.{(version >> 12) & 0xFFF}.{(version >> 1) & 0x7FF} {((version & 0x1) == 1 ? "Test" : "")}".TrimEnd();
         }
