@@ -142,6 +142,18 @@ namespace API.Tests
 
         public WebSocket ConnectWebSocket() => ConnectWebSocket(out _);
 
+        /// <summary>The next message of that event, passing over the others.</summary>
+        public static string Receive(WebSocket socket, string eventName)
+        {
+            string message;
+            do
+            {
+                message = Receive(socket);
+            }
+            while (!message.Contains($"\"Event\":\"{eventName}\""));
+            return message;
+        }
+
         public static string Receive(WebSocket socket)
         {
             var buffer = new byte[8192];

@@ -68,7 +68,7 @@ namespace API.Tests
             Assert.Equal(HttpStatusCode.OK, backend.Post("Extenders/changesettings?id=1001", "{\"Name\":\"Desk 1\",\"ConnectChanelSerial\":true}").Status);
             Assert.Equal("Desk 1", backend.Device(1001).Name);
             Assert.Equal("Desk 1", backend.Post("Extenders/getDataBaseNameById?id=1001").Body);
-            Assert.Contains("\"ExtenderId\":\"1001\"", Backend.Receive(socket));
+            Assert.Contains("\"ExtenderId\":\"1001\"", Backend.Receive(socket, "ExtenderSettings"));
             Assert.Contains("\"ConnectChanelSerial\": true", backend.Get("Extenders/getExtenderInfo?id=1001").Body);
             Assert.Equal(HttpStatusCode.NotFound, backend.Post("Extenders/changesettings?id=9999", "{\"Name\":\"x\"}").Status);
         }
@@ -229,7 +229,7 @@ namespace API.Tests
         {
             var socket = backend.ConnectWebSocket();
             backend.Stub.Dispose();
-            Assert.Contains("\"Event\":\"ExtenderStatusChanged\"", Backend.Receive(socket));
+            Backend.Receive(socket, "ExtenderStatusChanged");
             Assert.Contains("\"Active\": false", backend.Get("Extenders/getExtenderInfo?id=5001").Body);
 
             backend.Restart();
@@ -238,7 +238,7 @@ namespace API.Tests
 
             socket = backend.ConnectWebSocket();
             Assert.Equal(HttpStatusCode.OK, backend.Post("Extenders/deleteById?id=5001").Status);
-            Assert.Contains("\"Event\":\"ExtendersRemoved\"", Backend.Receive(socket));
+            Assert.Contains("5001", Backend.Receive(socket, "ExtendersRemoved"));
             Assert.Equal("[]", backend.Get("Extenders").Body);
             Assert.Equal("NoName", backend.Post("Extenders/getDataBaseNameById?id=5001").Body);
         }

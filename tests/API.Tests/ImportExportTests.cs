@@ -48,7 +48,7 @@ namespace API.Tests
 
             Assert.Equal(HttpStatusCode.OK, backend.Post("ImportExport/importdatabase", Backend.Form("Settings.swm", exported)).Status);
             Assert.Contains("\"name\":\"Pair\"", Groups());
-            Assert.Contains("\"Event\":\"DatabaseImported\"", Backend.Receive(socket));
+            Backend.Receive(socket, "DatabaseImported");
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(backend.Folder, "BackupBeforeUpdate")));
             using var db = new SwitchingManagerContext();
             Assert.Single(db.MultiheadGroups);

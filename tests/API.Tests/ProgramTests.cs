@@ -83,7 +83,7 @@ namespace API.Tests
             Assert.Matches("^\\{\"Event\":\"id\",\"Data\":\"WebClient\\d+\"\\}$", idMessage);
 
             backend.Post("GlobalSettings", new { ExtenderAutoAdd = true });
-            Assert.Contains("\"Event\":\"GlobalSettings\"", Backend.Receive(socket));
+            Backend.Receive(socket, "GlobalSettings");
         }
 
         [Fact]

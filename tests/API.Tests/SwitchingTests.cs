@@ -51,7 +51,7 @@ namespace API.Tests
             AssertPartner(1001, 2001, DestinationChannel.Video);
             AssertPartner(2001, 1001, DestinationChannel.UsbHid);
             Assert.StartsWith("239.1.0.", new IPAddress(backend.Device(2001).Destinations[DestinationChannel.Video].DestinationIP).ToString());
-            Assert.Contains("\"LocalExtenderId\":\"1001\",\"RemoteExtenderId\":\"2001\"", Backend.Receive(socket));
+            Assert.Contains("\"LocalExtenderId\":\"1001\",\"RemoteExtenderId\":\"2001\"", Backend.Receive(socket, "ExtendersConnected"));
 
             var group = Backend.Json(backend.Post("Extenders/getMCGroups").Body).GetProperty("MCGroups").EnumerateArray().First(g => g.GetProperty("ExtenderID").GetUInt64() == 1001);
             Assert.Equal(2001ul, group.GetProperty("PassiveExtenders")[0].GetUInt64());
@@ -97,7 +97,7 @@ namespace API.Tests
 
             Assert.Equal(HttpStatusCode.OK, backend.Post("Switching/disconnect", new { destinationIds = new[] { "2001" } }).Status);
             Backend.WaitFor(() => backend.Device(2001).Destinations.Count == 0);
-            Assert.Contains("\"Event\":\"ExtendersDisconnected\"", Backend.Receive(socket));
+            Assert.Contains("\"RemoteExtenderId\":\"2001\"", Backend.Receive(socket, "ExtendersDisconnected"));
             var session = Backend.Json(backend.Get("Users/sessions").Body).EnumerateArray().Last(s => s.GetProperty("remoteExtenderName").GetString() == "easy-remote 2001");
             Assert.True(session.GetProperty("sessionClosed").GetBoolean());
             Assert.Equal("Disconnected", session.GetProperty("reasonforClosing").GetString());
