@@ -56,7 +56,13 @@ namespace KVM.Protocol
         public static uint GetAddressfromID(ExtenderId extenderId)
         {
             var address = ExtenderManager?.GetAddress(extenderId);
-            return address == null ? 0 : BitConverter.ToUInt32(address.GetAddressBytes(), 0);
+            return address == null ? 0 : ToUInt32(address);
+        }
+
+        /// <summary>An address as the extenders take it: its bytes read as a little endian number.</summary>
+        internal static uint ToUInt32(System.Net.IPAddress address)
+        {
+            return BitConverter.ToUInt32(address.GetAddressBytes(), 0);
         }
     }
 

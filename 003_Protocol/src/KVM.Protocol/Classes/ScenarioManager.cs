@@ -24,17 +24,18 @@ namespace KVM.Protocol.Classes
         {
             var connections = KvmProtocol.ExtenderManager.AssociatedExtenders
                 .Where(e => e.IsRemote && e.VideoPartner is BaseKvmExtender)
-                .Select(remote => new Connection
+                .Select(remote => (Remote: remote, Local: (BaseKvmExtender)remote.VideoPartner))
+                .Select(pair => new Connection
                 {
-                    LocalId = remote.VideoPartner.ExtenderID.ToString(),
-                    RemoteId = remote.Id,
-                    AccessMode = (int)remote.AccessMode,
-                    ConnectVideo0 = ((BaseKvmExtender)remote.VideoPartner).ConnectChanelVideo,
-                    ConnectVideo1 = ((BaseKvmExtender)remote.VideoPartner).ConnectChanelVideo1,
-                    ConnectUsbHid = ((BaseKvmExtender)remote.VideoPartner).ConnectChanelUSBHID,
-                    ConnectUsb2 = ((BaseKvmExtender)remote.VideoPartner).ConnectChanelUSB2,
-                    ConnectSound = ((BaseKvmExtender)remote.VideoPartner).ConnectChanelAudio,
-                    ConnectRs232 = ((BaseKvmExtender)remote.VideoPartner).ConnectChanelSerial
+                    LocalId = pair.Local.Id,
+                    RemoteId = pair.Remote.Id,
+                    AccessMode = (int)pair.Remote.AccessMode,
+                    ConnectVideo0 = pair.Local.ConnectChanelVideo,
+                    ConnectVideo1 = pair.Local.ConnectChanelVideo1,
+                    ConnectUsbHid = pair.Local.ConnectChanelUSBHID,
+                    ConnectUsb2 = pair.Local.ConnectChanelUSB2,
+                    ConnectSound = pair.Local.ConnectChanelAudio,
+                    ConnectRs232 = pair.Local.ConnectChanelSerial
                 }).ToList();
             return SaveSubScenario(new Scenario { Name = name, Connections = connections }, userID);
         }

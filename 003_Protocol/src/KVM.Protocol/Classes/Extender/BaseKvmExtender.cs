@@ -238,7 +238,7 @@ namespace KVM.Protocol.Classes.Extender
                 }
                 MulticastGroup group = channel == DestinationChannel.Video ? local.MulticastGroup : channel == DestinationChannel.Video1 ? local.MulticastGroupVideo1 : null;
                 group?.PassiveExtenders.Add(this);
-                uint address = group != null ? BitConverter.ToUInt32(group.McAddress.GetAddressBytes(), 0) : localAddress;
+                uint address = group != null ? KvmProtocol.ToUInt32(group.McAddress) : localAddress;
                 Send(new SetRequestDestinationCommand { Channel = InputFor(channel), DestinationIP = address, PartnerID = local.ExtenderID.Value });
                 if (group == null)
                 {
@@ -341,7 +341,7 @@ namespace KVM.Protocol.Classes.Extender
                 byte[] data = update.Data ?? Array.Empty<byte>();
                 for (int offset = 0; offset < data.Length; offset += UpdatePieceSize)
                 {
-                    byte[] piece = data.Skip(offset).Take(UpdatePieceSize).ToArray();
+                    byte[] piece = data[offset..Math.Min(offset + UpdatePieceSize, data.Length)];
                     Send(new SetRequestUpdateDataCommand { Offset = (uint)offset, Total = (uint)data.Length, Data = piece });
                     UpdateInfoMessage = $"Transferring {100 * (offset + piece.Length) / data.Length}%";
                     Thread.Sleep(1);

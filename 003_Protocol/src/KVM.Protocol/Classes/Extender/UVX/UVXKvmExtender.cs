@@ -1,6 +1,5 @@
 using KVM.Protocol.ControlProtocolCommands.SetRequest;
 using KVM.Protocol.PermissionSystem;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -26,7 +25,7 @@ namespace KVM.Protocol.Classes.Extender.UVX
             DisconnectMvMonitor(false, window, false);
             windows[window] = local;
             local.MulticastGroup?.PassiveExtenders.Add(this);
-            uint video = local.MulticastGroup == null ? 0 : BitConverter.ToUInt32(local.MulticastGroup.McAddress.GetAddressBytes(), 0);
+            uint video = local.MulticastGroup == null ? 0 : KvmProtocol.ToUInt32(local.MulticastGroup.McAddress);
             Send(new SetRequestMvcSetupCommand { Id = window, VideoIp = video, UsbIp = KvmProtocol.GetAddressfromID(local.ExtenderID), PartnerID = local.ExtenderID.Value });
             Session.Connected(this, local);
             OnConnection(local);
