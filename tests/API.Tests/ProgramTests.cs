@@ -44,7 +44,9 @@ namespace API.Tests
             {
                 new { Username = "admin", Password = "admin", BaseNumber = 200 },
                 new { Username = "admin", Password = "admin", BaseNumber = 50, ApiKey = "key" },
-                new { Username = "admin", Password = "admin", BaseNumber = 200, ApiKey = "not the key" }
+                new { Username = "admin", Password = "admin", BaseNumber = 200, ApiKey = "not the key" },
+                // the SHA-256 of "6", that is of (200 >> 6) * 2
+                new { Username = "admin", Password = "admin", BaseNumber = 200, ApiKey = "E7F6C011776E8DB7CD330B54174FD76F7D0216B612387A5FFCFB81E6F0919683" }
             };
             foreach (var request in requests)
             {

@@ -1,15 +1,15 @@
-using System;
-using System.Security.Cryptography;
-using System.Text;
-
+// Stand-in for the maker's encoding of API keys, which cannot be had here: it encodes nothing, so no key
+// matches it and sign-in stays refused while the API-token licence is off.
 namespace KVM.Protocol.PermissionSystem
 {
     public static class HashEnDeCoder
     {
-        /// <summary>The SHA-256 hash of the string, as hex digits.</summary>
+        /// <summary>
+        /// The encoded string: the stand-in gives null, which no request's key equals.
+        /// </summary>
         public static string EncodeString(string text)
         {
-            return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text ?? string.Empty)));
+            return null;
         }
     }
 }
