@@ -3,6 +3,7 @@
 // prints every command it receives with the extender's id, and sends an inform request for each line typed on
 // its input: "<id> <kind> <fields…>". Usage: dotnet run --project stubs/Extender -- <id>:<kind>[:<names>] …
 using KVM.Protocol;
+using KVM.Protocol.Classes.Extender;
 using KVM.Protocol.ControlProtocolCommands.GetRequest;
 using KVM.Protocol.ControlProtocolCommands.InformRequest;
 using KVM.Protocol.ControlProtocolCommands.Response;
@@ -58,6 +59,11 @@ namespace Extender
         public uint UnlockCode { get; set; }
         public string VirtualMachine { get; set; }
         public MemoryStream Firmware { get; set; } = new MemoryStream();
+
+        /// <summary>
+        /// True when the manager's class for this hardware is a mouse glide &amp; switch extender (sc, mx, uvx).
+        /// </summary>
+        public bool HasMouseGlideNSwitch => typeof(IMouseGlideNSwitchExtender).IsAssignableFrom(KvmExtenderManager.GetExtenderType(Hardware));
 
         /// <summary>"&lt;id&gt;:&lt;family&gt;-local|remote" (gateway: "&lt;id&gt;:gateway"), an SC kind may name its configurations: ":Name1,Name2".</summary>
         public static DeviceState Parse(string argument)
@@ -155,6 +161,9 @@ namespace Extender
                     Print(device, $"get multiview window {get.Id}");
                     device.MultiviewWindows.TryGetValue(get.Id, out var window);
                     return new[] { new ResponseGetRequestMvcSetup { Id = get.Id, VideoAdress = window?.VideoIp ?? 0, UsbDestinationAdress = window?.UsbIp ?? 0 } };
+                case GetRequestMgsSetupCommand or SetRequestMgsSetupCommand when !device.HasMouseGlideNSwitch:
+                    Print(device, "MGS setup ignored: no mouse glide & switch");
+                    return Array.Empty<ControlCommand>();
                 case GetRequestMgsSetupCommand get:
                     Print(device, $"get MGS setup {get.Index}");
                     device.MgsSetups.TryGetValue(get.Index, out var setup);

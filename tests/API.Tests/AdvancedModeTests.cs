@@ -79,6 +79,15 @@ namespace API.Tests
         }
 
         [Fact]
+        public void MgsSetupGetToAnExtenderWithoutMouseGlideNSwitchLeavesResponsesWorking()
+        {
+            Assert.Equal(HttpStatusCode.OK, backend.Get("GetRequest/get_request_mgs_setup?id=101").Status);
+            Assert.Equal(HttpStatusCode.OK, backend.Get("GetRequest/status?id=101").Status);
+            Response(101, "ResponseStatusCommand");
+            Assert.Equal(HttpStatusCode.OK, backend.Get("Response").Status);
+        }
+
+        [Fact]
         public void MultiviewSetupIsSetAndGot()
         {
             Assert.Equal(HttpStatusCode.OK, backend.Post("SetRequest/set_request_mvc_setup", new { Id = "201", VideoIp = "4009754625", Usb_Dest_Ip = "16777343" }).Status);
