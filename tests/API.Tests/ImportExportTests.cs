@@ -12,7 +12,7 @@ namespace API.Tests
 {
     public class ImportExportBackend : Backend
     {
-        public ImportExportBackend() : base(null, "1001:easy-local", "2001:easy-remote", "2002:easy-remote")
+        public ImportExportBackend() : base(null, "1001:easy-local", "2001:easy-remote", "2002:easy-remote", "3001:sc-local")
         {
         }
     }
@@ -59,9 +59,11 @@ namespace API.Tests
         public void InvalidFileIsRefusedAndTheOldDatabaseStays()
         {
             backend.Post("RoleBased/creategroup", new { Name = "Kept", ViewOnly = false });
+            backend.Post("Switching/mgs?name=Wall", new[] { new { ExtenderId = "3001", hasUSB = true, width = 1920, height = 1080, xOffset = 0, yOffset = 0 } });
 
             Assert.Equal(HttpStatusCode.BadRequest, backend.Post("ImportExport/importdatabase", Backend.Form("Settings.swm", Encoding.ASCII.GetBytes("this is not a database, only some text to import"))).Status);
             Assert.Contains("\"name\":\"Kept\"", backend.Get("RoleBased/getgroups").Body);
+            Assert.Contains("\"Name\":\"Wall\"", backend.Get("Switching/getmgsconfig").Body);
             Assert.Equal("SQLite format 3", Encoding.ASCII.GetString(Export(), 0, 15));
         }
 

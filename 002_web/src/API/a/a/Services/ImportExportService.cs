@@ -71,6 +71,8 @@ namespace API.Services
                 if (e.SqliteErrorCode == 26) { _logger.Error("Invalid Database -- The old Database is Rolledback"); }
                 File.Delete(fileName);
                 File.Copy(destFile, fileName, true);
+                MGSConfiguration.LoadAllFromDatabase();
+                MultiheadGroup.LoadAllFromDatabase();
                 File.Delete(absPath + tempName);
                 Directory.Delete(tempDir.ToString(), true);
 
