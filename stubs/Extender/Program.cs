@@ -23,21 +23,27 @@ namespace Extender
     {
         public static void Main(string[] args)
         {
-            using var stub = new ExtenderStub(args.Select(DeviceState.Parse), Console.Out);
-            Console.WriteLine($"Extenders {string.Join(", ", stub.Devices.Keys)} listening on UDP port {(int)UDPPort.SWITCHING_MANAGER_SEND_UNICAST}");
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            using (var stub = new ExtenderStub(args.Select(DeviceState.Parse), Console.Out))
             {
-                Console.WriteLine(stub.SendInformRequest(line));
+                Console.WriteLine($"Extenders {string.Join(", ", stub.Devices.Keys)} listening on UDP port {(int)UDPPort.SWITCHING_MANAGER_SEND_UNICAST}");
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                {
+                    Console.WriteLine(stub.SendInformRequest(line));
+                }
+                Task.Delay(-1).Wait();
             }
-            Task.Delay(-1).Wait();
         }
     }
 
-    /// <summary>The state one stand-in extender keeps.</summary>
+    /// <summary>
+    /// The state one stand-in extender keeps.
+    /// </summary>
     public class DeviceState
     {
-        /// <summary>The families by kind name: hardware code bits 16-23; a remote unit sets bit 0.</summary>
+        /// <summary>
+        /// The families by kind name: hardware code bits 16-23; a remote unit sets bit 0.
+        /// </summary>
         public static readonly Dictionary<string, uint> Families = new Dictionary<string, uint>
         {
             ["flex"] = 0x61, ["gateway"] = 0x62, ["easy"] = 0x63, ["mc"] = 0x64, ["sc"] = 0x65, ["mx"] = 0x66, ["uvx"] = 0x67
@@ -65,7 +71,9 @@ namespace Extender
         /// </summary>
         public bool HasMouseGlideNSwitch => typeof(IMouseGlideNSwitchExtender).IsAssignableFrom(KvmExtenderManager.GetExtenderType(Hardware));
 
-        /// <summary>"&lt;id&gt;:&lt;family&gt;-local|remote" (gateway: "&lt;id&gt;:gateway"), an SC kind may name its configurations: ":Name1,Name2".</summary>
+        /// <summary>
+        /// "&lt;id&gt;:&lt;family&gt;-local|remote" (gateway: "&lt;id&gt;:gateway"), an SC kind may name its configurations: ":Name1,Name2".
+        /// </summary>
         public static DeviceState Parse(string argument)
         {
             string[] parts = argument.Split(':');
@@ -92,7 +100,9 @@ namespace Extender
         };
     }
 
-    /// <summary>Serves the devices on one UDP socket; a packet's target id picks the device, id 0 is every device.</summary>
+    /// <summary>
+    /// Serves the devices on one UDP socket; a packet's target id picks the device, id 0 is every device.
+    /// </summary>
     public class ExtenderStub : IDisposable
     {
         private readonly UdpClient socket;
@@ -143,10 +153,15 @@ namespace Extender
 
         private void Print(DeviceState device, string text)
         {
-            lock (log) log.WriteLine($"[{device.Id}] {text}");
+            lock (log)
+            {
+                log.WriteLine($"[{device.Id}] {text}");
+            }
         }
 
-        /// <summary>Applies a command to the device and gives its answers.</summary>
+        /// <summary>
+        /// Applies a command to the device and gives its answers.
+        /// </summary>
         private IEnumerable<ControlCommand> Handle(DeviceState device, ControlCommand command)
         {
             switch (command)
@@ -256,7 +271,9 @@ namespace Extender
             }
         }
 
-        /// <summary>Sends "&lt;id&gt; &lt;kind&gt; &lt;fields…&gt;" as an inform request, kind being the class name without InformRequest and Command.</summary>
+        /// <summary>
+        /// Sends "&lt;id&gt; &lt;kind&gt; &lt;fields…&gt;" as an inform request, kind being the class name without InformRequest and Command.
+        /// </summary>
         public string SendInformRequest(string line)
         {
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);

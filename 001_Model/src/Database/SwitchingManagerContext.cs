@@ -10,7 +10,9 @@ namespace Database
     {
         public const string FileName = "switching_manager.db";
 
-        /// <summary>Full path of the database file; set by KVM.Protocol from its settings folder.</summary>
+        /// <summary>
+        /// Full path of the database file; set by KVM.Protocol from its settings folder.
+        /// </summary>
         public static string DatabasePath { get; set; } = FileName;
 
         public DbSet<User> Users { get; set; }

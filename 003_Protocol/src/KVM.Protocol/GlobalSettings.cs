@@ -15,12 +15,18 @@ namespace KVM.Protocol
 
         public static GlobalSettings Current { get; private set; } = new GlobalSettings();
 
-        /// <summary>Network interface id (its name on Linux); empty: loopback.</summary>
+        /// <summary>
+        /// Network interface id (its name on Linux); empty: loopback.
+        /// </summary>
         public string NetworkInterfaceName { get; set; } = string.Empty;
         public bool ExtenderAutoAdd { get; set; } = true;
-        /// <summary>Seconds between two status broadcasts.</summary>
+        /// <summary>
+        /// Seconds between two status broadcasts.
+        /// </summary>
         public int ExtenderTTLTimerIntervall { get; set; } = 5;
-        /// <summary>Seconds without an answer before an extender is inactive.</summary>
+        /// <summary>
+        /// Seconds without an answer before an extender is inactive.
+        /// </summary>
         public int ExtenderTTL { get; set; } = 15;
         public bool RestoreLastConnection { get; set; }
         public bool EnableUSBHIDSharing { get; set; }
@@ -41,10 +47,14 @@ namespace KVM.Protocol
         public int BackupTimeMinute { get; set; }
         public int MaxBackupFileCountDatabase { get; set; } = 10;
         public int MaxBackupFileCountSettings { get; set; } = 10;
-        /// <summary>Forwards raw requests and responses; most routes answer 409 while it is on.</summary>
+        /// <summary>
+        /// Forwards raw requests and responses; most routes answer 409 while it is on.
+        /// </summary>
         public bool APIAdvancedMode { get; set; }
 
-        /// <summary>Uses the given settings folder (created when missing) and loads its settings file.</summary>
+        /// <summary>
+        /// Uses the given settings folder (created when missing) and loads its settings file.
+        /// </summary>
         public static void Load(string settingsFolder)
         {
             folder = Path.GetFullPath(settingsFolder ?? folder);
@@ -59,7 +69,9 @@ namespace KVM.Protocol
             File.WriteAllText(GetSettingsFilePath(FileName), JsonConvert.SerializeObject(Current, Formatting.Indented));
         }
 
-        /// <summary>The settings folder, with a trailing separator.</summary>
+        /// <summary>
+        /// The settings folder, with a trailing separator.
+        /// </summary>
         public static string GetSettingsFilePath()
         {
             return GetSettingsFilePath(string.Empty);

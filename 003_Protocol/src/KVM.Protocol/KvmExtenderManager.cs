@@ -45,13 +45,19 @@ namespace KVM.Protocol
 
         public ObservableCollection<BaseKvmExtender> AssociatedExtenders { get; } = new ObservableCollection<BaseKvmExtender>();
 
-        /// <summary>The inform requests received while APIAdvancedMode is on (enumerated as a snapshot while more arrive).</summary>
+        /// <summary>
+        /// The inform requests received while APIAdvancedMode is on (enumerated as a snapshot while more arrive).
+        /// </summary>
         public ConcurrentQueue<InformRequestBaseCommand> InformRequestForwardList { get; } = new ConcurrentQueue<InformRequestBaseCommand>();
 
-        /// <summary>The responses received while APIAdvancedMode is on (enumerated as a snapshot while more arrive).</summary>
+        /// <summary>
+        /// The responses received while APIAdvancedMode is on (enumerated as a snapshot while more arrive).
+        /// </summary>
         public ConcurrentQueue<ResponseBaseCommand> ResponseForwardList { get; } = new ConcurrentQueue<ResponseBaseCommand>();
 
-        /// <summary>Opens the socket on the chosen interface and starts the status broadcasts.</summary>
+        /// <summary>
+        /// Opens the socket on the chosen interface and starts the status broadcasts.
+        /// </summary>
         public void Start()
         {
             var (address, broadcastAddress) = UDPWraper.GetChosenAddress();
@@ -93,7 +99,9 @@ namespace KVM.Protocol
 
         internal IPAddress GetAddress(ExtenderId id) => addresses.TryGetValue(id.Value, out var address) ? address : null;
 
-        /// <summary>The class of the family a hardware code names.</summary>
+        /// <summary>
+        /// The class of the family a hardware code names.
+        /// </summary>
         public static Type GetExtenderType(uint hardware)
         {
             bool remote = (hardware & 1) == 1;
@@ -128,7 +136,9 @@ namespace KVM.Protocol
             };
         }
 
-        /// <summary>Each local extender sends its video channels to multicast groups of its own.</summary>
+        /// <summary>
+        /// Each local extender sends its video channels to multicast groups of its own.
+        /// </summary>
         private void AssignMulticastGroups(object sender, NotifyCollectionChangedEventArgs e)
         {
             foreach (BaseKvmExtender extender in e.NewItems ?? new List<BaseKvmExtender>())

@@ -6,7 +6,9 @@ using System.Net.Sockets;
 
 namespace KVM.Protocol
 {
-    /// <summary>The machine's network interfaces and their IPv4 addresses.</summary>
+    /// <summary>
+    /// The machine's network interfaces and their IPv4 addresses.
+    /// </summary>
     public static class UDPWraper
     {
         private static IEnumerable<(NetworkInterface Interface, UnicastIPAddressInformation Address)> IPv4Addresses()
@@ -22,19 +24,25 @@ namespace KVM.Protocol
             return IPv4Addresses().Select(x => x.Address.Address).ToList();
         }
 
-        /// <summary>The IPv4 address of the interface with that id; null when there is none.</summary>
+        /// <summary>
+        /// The IPv4 address of the interface with that id; null when there is none.
+        /// </summary>
         public static IPAddress GetIPFromInterface(string id)
         {
             return IPv4Addresses().Where(x => x.Interface.Id == id).Select(x => x.Address.Address).FirstOrDefault();
         }
 
-        /// <summary>The id of the interface that holds that address; null when there is none.</summary>
+        /// <summary>
+        /// The id of the interface that holds that address; null when there is none.
+        /// </summary>
         public static string GetInterfaceIDFromIP(IPAddress ip)
         {
             return IPv4Addresses().Where(x => x.Address.Address.Equals(ip)).Select(x => x.Interface.Id).FirstOrDefault();
         }
 
-        /// <summary>The interface the manager works on: the one named in the settings, else loopback.</summary>
+        /// <summary>
+        /// The interface the manager works on: the one named in the settings, else loopback.
+        /// </summary>
         internal static NetworkInterface GetChosenInterface()
         {
             var all = NetworkInterface.GetAllNetworkInterfaces();
@@ -42,7 +50,9 @@ namespace KVM.Protocol
                 ?? all.First(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
         }
 
-        /// <summary>The chosen interface's IPv4 address and its directed broadcast address.</summary>
+        /// <summary>
+        /// The chosen interface's IPv4 address and its directed broadcast address.
+        /// </summary>
         internal static (IPAddress Address, IPAddress Broadcast) GetChosenAddress()
         {
             var info = IPv4Addresses().First(x => x.Interface.Id == GetChosenInterface().Id).Address;

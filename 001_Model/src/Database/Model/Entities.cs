@@ -23,7 +23,9 @@ namespace Database.Model
 
     public class Extender
     {
-        /// <summary>The extender id; not generated.</summary>
+        /// <summary>
+        /// The extender id; not generated.
+        /// </summary>
         public ulong Id { get; set; }
         public string Name { get; set; }
         public uint Hardware { get; set; }
@@ -42,7 +44,9 @@ namespace Database.Model
         public int AccessMode { get; set; }
     }
 
-    /// <summary>A member of a multihead group with its index.</summary>
+    /// <summary>
+    /// A member of a multihead group with its index.
+    /// </summary>
     public class ExtenderIndex
     {
         public ulong Id { get; set; }
@@ -60,7 +64,9 @@ namespace Database.Model
         public List<ExtenderIndex> Extenders { get; set; } = new List<ExtenderIndex>();
     }
 
-    /// <summary>A monitor of a mouse glide &amp; switch configuration.</summary>
+    /// <summary>
+    /// A monitor of a mouse glide &amp; switch configuration.
+    /// </summary>
     public class VirtualMonitor
     {
         public ulong Id { get; set; }

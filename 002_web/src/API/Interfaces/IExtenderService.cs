@@ -9,7 +9,9 @@ namespace API.Interfaces
 {
     public interface IExtenderService
     {
-        /// <summary>The extender manager's collection of associated extenders.</summary>
+        /// <summary>
+        /// The extender manager's collection of associated extenders.
+        /// </summary>
         ObservableCollection<BaseKvmExtender> AssociatedExtenders { get; }
         IActionResult AddMultiheadGroup(JsonMultiheadGroup jsonMultiheadGroup, string username);
         IActionResult ChangeExtenderSettings(string extenderID, JsonElement settings, string username);

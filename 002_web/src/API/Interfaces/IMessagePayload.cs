@@ -2,7 +2,9 @@ namespace API.Interfaces
 {
     public interface IMessagePayload
     {
-        /// <summary>The event name sent to the websocket clients.</summary>
+        /// <summary>
+        /// The event name sent to the websocket clients.
+        /// </summary>
         string Event { get; }
     }
 }

@@ -15,7 +15,9 @@ namespace API.Interfaces
         IActionResult GetRoles();
         IActionResult GetSessions();
         IActionResult RemoveUser(string id);
-        /// <summary>The runtime user with that id; null when there is none.</summary>
+        /// <summary>
+        /// The runtime user with that id; null when there is none.
+        /// </summary>
         KVM.Protocol.PermissionSystem.User GetById(int id);
     }
 }

@@ -2,7 +2,9 @@ using Newtonsoft.Json;
 
 namespace API.WebSockets
 {
-    /// <summary>A message to the websocket clients: the event's name and its data.</summary>
+    /// <summary>
+    /// A message to the websocket clients: the event's name and its data.
+    /// </summary>
     public class SocketMessage<T>
     {
         public string Event { get; set; }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 
 namespace API.Helpers
 {
-    /// <summary>Creates scopes that resolve services of type T.</summary>
+    /// <summary>
+    /// Creates scopes that resolve services of type T.
+    /// </summary>
     public interface IServiceScopeFactory<T> where T : class
     {
         IServiceScope<T> CreateScope();

@@ -13,7 +13,9 @@ namespace KVM.Protocol.Classes
     /// </summary>
     public class MulticastGroup
     {
-        /// <summary>Within this many addresses of MultiCastGroupEndAddress a group is close to the end.</summary>
+        /// <summary>
+        /// Within this many addresses of MultiCastGroupEndAddress a group is close to the end.
+        /// </summary>
         public const int CloseToEndLimit = 10;
         private static readonly List<MulticastGroup> Groups = new List<MulticastGroup>();
 
@@ -36,16 +38,26 @@ namespace KVM.Protocol.Classes
 
         internal static List<MulticastGroup> All
         {
-            get { lock (Groups) return Groups.ToList(); }
+            get
+            {
+                lock (Groups)
+                {
+                    return Groups.ToList();
+                }
+            }
         }
 
-        /// <summary>How many addresses are left after this one up to MultiCastGroupEndAddress.</summary>
+        /// <summary>
+        /// How many addresses are left after this one up to MultiCastGroupEndAddress.
+        /// </summary>
         public static long GetNumberOfFreeMCGAddresses(IPAddress address)
         {
             return (long)IpAddressArithmetics.ToUInt32(IPAddress.Parse(GlobalSettings.Current.MultiCastGroupEndAddress)) - IpAddressArithmetics.ToUInt32(address);
         }
 
-        /// <summary>A new group with the lowest free id.</summary>
+        /// <summary>
+        /// A new group with the lowest free id.
+        /// </summary>
         internal static MulticastGroup Create(BaseKvmExtender owner)
         {
             lock (Groups)
@@ -64,18 +76,26 @@ namespace KVM.Protocol.Classes
 
         internal static void Release(MulticastGroup group)
         {
-            lock (Groups) Groups.Remove(group);
+            lock (Groups)
+            {
+                Groups.Remove(group);
+            }
         }
 
         internal static void Clear()
         {
-            lock (Groups) Groups.Clear();
+            lock (Groups)
+            {
+                Groups.Clear();
+            }
         }
     }
 
     public static class IpAddressArithmetics
     {
-        /// <summary>The address as a number, most significant byte first.</summary>
+        /// <summary>
+        /// The address as a number, most significant byte first.
+        /// </summary>
         public static uint ToUInt32(IPAddress address)
         {
             byte[] b = address.GetAddressBytes();

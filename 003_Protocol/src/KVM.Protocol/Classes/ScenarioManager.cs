@@ -8,18 +8,24 @@ using System.Linq;
 
 namespace KVM.Protocol.Classes
 {
-    /// <summary>Saved sets of connections, each kept for the user who saved it. Results are HTTP status codes.</summary>
+    /// <summary>
+    /// Saved sets of connections, each kept for the user who saved it. Results are HTTP status codes.
+    /// </summary>
     public class ScenarioManager
     {
         private const int Ok = 200, NotFound = 404, Conflict = 409;
 
         public List<Scenario> GetAllScenarios(long userID)
         {
-            using var db = new SwitchingManagerContext();
-            return db.Scenarios.Include(s => s.Connections).Where(s => s.UserId == userID).ToList();
+            using (var db = new SwitchingManagerContext())
+            {
+                return db.Scenarios.Include(s => s.Connections).Where(s => s.UserId == userID).ToList();
+            }
         }
 
-        /// <summary>Saves every current connection with its channels and access mode.</summary>
+        /// <summary>
+        /// Saves every current connection with its channels and access mode.
+        /// </summary>
         public int SaveActualScenario(string name, long userID)
         {
             var connections = KvmProtocol.ExtenderManager.AssociatedExtenders
@@ -40,21 +46,27 @@ namespace KVM.Protocol.Classes
             return SaveSubScenario(new Scenario { Name = name, Connections = connections }, userID);
         }
 
-        /// <summary>Saves the given connections under the scenario's name (409 when the user has one by that name).</summary>
+        /// <summary>
+        /// Saves the given connections under the scenario's name (409 when the user has one by that name).
+        /// </summary>
         public int SaveSubScenario(Scenario scenario, long userID)
         {
-            using var db = new SwitchingManagerContext();
-            if (db.Scenarios.Any(s => s.UserId == userID && s.Name == scenario.Name))
+            using (var db = new SwitchingManagerContext())
             {
-                return Conflict;
+                if (db.Scenarios.Any(s => s.UserId == userID && s.Name == scenario.Name))
+                {
+                    return Conflict;
+                }
+                scenario.UserId = userID;
+                db.Scenarios.Add(scenario);
+                db.SaveChanges();
+                return Ok;
             }
-            scenario.UserId = userID;
-            db.Scenarios.Add(scenario);
-            db.SaveChanges();
-            return Ok;
         }
 
-        /// <summary>Sets each connection's channels and access mode and connects it.</summary>
+        /// <summary>
+        /// Sets each connection's channels and access mode and connects it.
+        /// </summary>
         public int ApplyScenario(string id)
         {
             Scenario scenario;
@@ -91,15 +103,17 @@ namespace KVM.Protocol.Classes
         public int DeleteScenario(string id)
         {
             ulong.TryParse(id, out ulong key);
-            using var db = new SwitchingManagerContext();
-            var scenario = db.Scenarios.Include(s => s.Connections).FirstOrDefault(s => s.Id == key);
-            if (scenario == null)
+            using (var db = new SwitchingManagerContext())
             {
-                return NotFound;
+                var scenario = db.Scenarios.Include(s => s.Connections).FirstOrDefault(s => s.Id == key);
+                if (scenario == null)
+                {
+                    return NotFound;
+                }
+                db.Scenarios.Remove(scenario);
+                db.SaveChanges();
+                return Ok;
             }
-            db.Scenarios.Remove(scenario);
-            db.SaveChanges();
-            return Ok;
         }
     }
 }

@@ -5,7 +5,9 @@ namespace KVM.Protocol.Classes
 {
     public static class SwitchTester
     {
-        /// <summary>Switches every active remote to every active local in turn, then restores the connections from before.</summary>
+        /// <summary>
+        /// Switches every active remote to every active local in turn, then restores the connections from before.
+        /// </summary>
         public static string StartSwitchTest()
         {
             var extenders = KvmProtocol.ExtenderManager.AssociatedExtenders.Where(e => e.Active).ToList();

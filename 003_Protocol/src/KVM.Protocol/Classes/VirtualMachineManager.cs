@@ -17,7 +17,9 @@ namespace KVM.Protocol.Classes
 
         public static List<VirtualMachine> VirtualMachines { get; private set; } = new List<VirtualMachine>();
 
-        /// <summary>Reads the VM file; no file, no virtual machines.</summary>
+        /// <summary>
+        /// Reads the VM file; no file, no virtual machines.
+        /// </summary>
         public static void CreateVMs()
         {
             string file = GlobalSettings.GetSettingsFilePath(FileName);
@@ -27,7 +29,9 @@ namespace KVM.Protocol.Classes
 
         public static List<VirtualMachine> GetFreeVirtualMachines() => VirtualMachines.Where(vm => vm.Gateway == null).ToList();
 
-        /// <summary>Sends the gateway the VM's credentials; the VM is then taken by it.</summary>
+        /// <summary>
+        /// Sends the gateway the VM's credentials; the VM is then taken by it.
+        /// </summary>
         public static void ConnectGwToVirtualMachine(string gatewayId, string virtualMachineName)
         {
             var gateway = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(e => e.Id == gatewayId);
@@ -45,7 +49,9 @@ namespace KVM.Protocol.Classes
             vm.Gateway = gateway;
         }
 
-        /// <summary>Tells the VM's gateway to drop it and frees the VM.</summary>
+        /// <summary>
+        /// Tells the VM's gateway to drop it and frees the VM.
+        /// </summary>
         public static void DisconnectGwAndVirtualMachine(string virtualMachineName)
         {
             var vm = VirtualMachines.FirstOrDefault(v => v.VirtualMachineCredentials.Name == virtualMachineName);

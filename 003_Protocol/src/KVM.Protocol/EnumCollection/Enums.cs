@@ -1,11 +1,17 @@
 namespace KVM.Protocol.EnumCollection
 {
-    /// <summary>UDP ports of the control protocol.</summary>
+    /// <summary>
+    /// UDP ports of the control protocol.
+    /// </summary>
     public enum UDPPort : ushort
     {
-        /// <summary>The port the extenders listen on; the manager sends its commands there.</summary>
+        /// <summary>
+        /// The port the extenders listen on; the manager sends its commands there.
+        /// </summary>
         SWITCHING_MANAGER_SEND_UNICAST = 50000,
-        /// <summary>The port the manager listens on for answers and inform requests.</summary>
+        /// <summary>
+        /// The port the manager listens on for answers and inform requests.
+        /// </summary>
         SWITCHING_MANAGER_RECEIVE = 50001
     }
 
@@ -27,7 +33,9 @@ namespace KVM.Protocol.EnumCollection
         Private = 2
     }
 
-    /// <summary>The product a hardware code names.</summary>
+    /// <summary>
+    /// The product a hardware code names.
+    /// </summary>
     public enum ProductType
     {
         KVM_EXTENDER_EASY,

@@ -5,7 +5,9 @@ using System.Linq;
 
 namespace KVM.Protocol.PermissionSystem
 {
-    /// <summary>The runtime users and groups of the switching manager.</summary>
+    /// <summary>
+    /// The runtime users and groups of the switching manager.
+    /// </summary>
     public static class Authority
     {
         private static readonly List<User> Users = new List<User>();
@@ -19,7 +21,9 @@ namespace KVM.Protocol.PermissionSystem
 
         internal static void Add(Group group) => Groups.Add(group);
 
-        /// <summary>Removes a user or a group; null is ignored.</summary>
+        /// <summary>
+        /// Removes a user or a group; null is ignored.
+        /// </summary>
         public static void RemoveAuthority(object authority)
         {
             if (authority is User user)
@@ -80,7 +84,9 @@ namespace KVM.Protocol.PermissionSystem
 
     public class Group
     {
-        /// <summary>Creates the group and registers it.</summary>
+        /// <summary>
+        /// Creates the group and registers it.
+        /// </summary>
         public Group(int id, string name, bool viewOnly)
         {
             Id = id;
@@ -120,7 +126,9 @@ namespace KVM.Protocol.PermissionSystem
         public string Name { get; set; }
         public int SecurityLevel { get; set; }
 
-        /// <summary>Adds the role, or updates the one with its id.</summary>
+        /// <summary>
+        /// Adds the role, or updates the one with its id.
+        /// </summary>
         public static void AddUserRole(UserRole role)
         {
             lock (Roles)

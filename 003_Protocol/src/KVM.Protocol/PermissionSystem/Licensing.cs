@@ -15,14 +15,18 @@ namespace KVM.Protocol.PermissionSystem
         public static uint AllowedEndpoints { get; private set; }
         public static uint AllowedAdmins { get; private set; } = 1;
 
-        /// <summary>The MAC address of the chosen network interface as 12 hex digits.</summary>
+        /// <summary>
+        /// The MAC address of the chosen network interface as 12 hex digits.
+        /// </summary>
         public static string GetMacFromInterface()
         {
             byte[] mac = UDPWraper.GetChosenInterface().GetPhysicalAddress().GetAddressBytes();
             return string.Concat(mac.Concat(new byte[6]).Take(6).Select(b => b.ToString("X2")));
         }
 
-        /// <summary>Checks the licence keys: the stand-in refuses all of them.</summary>
+        /// <summary>
+        /// Checks the licence keys: the stand-in refuses all of them.
+        /// </summary>
         public static void InitLicensing(string redundancyKey, string notifyOverSystemKey, string healthStateKey, string allowedEndpointsKey, string apiKey, string allowedAdminsKey, string switchingManagerKey)
         {
         }

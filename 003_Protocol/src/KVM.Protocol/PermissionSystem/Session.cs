@@ -5,7 +5,9 @@ using System.Linq;
 
 namespace KVM.Protocol.PermissionSystem
 {
-    /// <summary>A remote extender's use of locals, from its first connection until it is disconnected.</summary>
+    /// <summary>
+    /// A remote extender's use of locals, from its first connection until it is disconnected.
+    /// </summary>
     public class Session
     {
         private const string DateFormat = "dd.MM.yyyy HH:mm:ss";
@@ -19,7 +21,13 @@ namespace KVM.Protocol.PermissionSystem
 
         public static List<Session> SessionsGetter
         {
-            get { lock (Sessions) return Sessions.ToList(); }
+            get
+            {
+                lock (Sessions)
+                {
+                    return Sessions.ToList();
+                }
+            }
         }
 
         private BaseKvmExtender Remote { get; }
@@ -34,7 +42,9 @@ namespace KVM.Protocol.PermissionSystem
         public string StopDateString => Stop?.ToString(DateFormat) ?? string.Empty;
         public List<ExtenderSessionEntry> EntryHistory { get; } = new List<ExtenderSessionEntry>();
 
-        /// <summary>Opens a session for the remote, or adds a switch to its open one.</summary>
+        /// <summary>
+        /// Opens a session for the remote, or adds a switch to its open one.
+        /// </summary>
         public static void Connected(BaseKvmExtender remote, BaseKvmExtender local)
         {
             lock (Sessions)
@@ -50,7 +60,9 @@ namespace KVM.Protocol.PermissionSystem
             }
         }
 
-        /// <summary>Closes the remote's open session.</summary>
+        /// <summary>
+        /// Closes the remote's open session.
+        /// </summary>
         public static void Closed(BaseKvmExtender remote, string reason)
         {
             lock (Sessions)
@@ -68,7 +80,10 @@ namespace KVM.Protocol.PermissionSystem
 
         public static void Clear()
         {
-            lock (Sessions) Sessions.Clear();
+            lock (Sessions)
+            {
+                Sessions.Clear();
+            }
         }
     }
 

@@ -1,4 +1,4 @@
-using System;
+using System.IO;
 
 namespace KVM.Protocol.Update
 {
@@ -14,14 +14,10 @@ namespace KVM.Protocol.Update
 
         public BaseKvmUpdate(string file)
         {
-            File = file;
-            Data = System.IO.File.ReadAllBytes(file);
-            Version = Data.Length >= 4 ? BitConverter.ToUInt32(Data, 0) : 0;
+            Data = File.ReadAllBytes(file);
         }
 
-        public string File { get; }
         public byte[] Data { get; }
-        public uint Version { get; }
     }
 
     public class KvmUpdate : BaseKvmUpdate

@@ -1,6 +1,8 @@
 namespace API.Interfaces.RoleBased
 {
-    /// <summary>Marks a service that manages users and groups.</summary>
+    /// <summary>
+    /// Marks a service that manages users and groups.
+    /// </summary>
     public interface IUserGroupManagable
     {
     }

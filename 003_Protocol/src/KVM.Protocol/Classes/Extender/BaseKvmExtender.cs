@@ -44,7 +44,9 @@ namespace KVM.Protocol.Classes.Extender
         public string Id => ExtenderID.Value.ToString();
         public ExtenderId ExtenderID { get; set; }
 
-        /// <summary>Setting the name sends it to the extender.</summary>
+        /// <summary>
+        /// Setting the name sends it to the extender.
+        /// </summary>
         public string Name
         {
             get => name;
@@ -90,7 +92,9 @@ namespace KVM.Protocol.Classes.Extender
         public bool ConnectChanelSerial { get; set; }
         public bool USBHIDMode { get; set; } = true;
 
-        /// <summary>Sends a licence unlock code to the extender.</summary>
+        /// <summary>
+        /// Sends a licence unlock code to the extender.
+        /// </summary>
         public uint UnlockCode
         {
             get => unlockCode;
@@ -124,9 +128,13 @@ namespace KVM.Protocol.Classes.Extender
 
         public uint FirmwareVersion { get; private set; }
         public string FirmwareVersionFormatted => FormatVersion(FirmwareVersion);
-        /// <summary>The firmware the extender holds but does not run yet.</summary>
+        /// <summary>
+        /// The firmware the extender holds but does not run yet.
+        /// </summary>
         public uint SavedVersion { get; private set; }
-        /// <summary>The progress of a running update; null when none runs.</summary>
+        /// <summary>
+        /// The progress of a running update; null when none runs.
+        /// </summary>
         public string UpdateInfoMessage { get; private set; }
         public UpdateStatus UpdateStatus { get; private set; }
 
@@ -190,7 +198,9 @@ namespace KVM.Protocol.Classes.Extender
             Send(new SetRequestNotifyLedCommand { Blink = blinking });
         }
 
-        /// <summary>Connects a local and a remote extender (this and the other, either way round) on the local's channels.</summary>
+        /// <summary>
+        /// Connects a local and a remote extender (this and the other, either way round) on the local's channels.
+        /// </summary>
         public void DoConnect(BaseKvmExtender other)
         {
             BaseKvmExtender local = IsRemote ? other : this;
@@ -201,7 +211,9 @@ namespace KVM.Protocol.Classes.Extender
             }
         }
 
-        /// <summary>On a remote: takes the local's channels (a switch when it had another partner).</summary>
+        /// <summary>
+        /// On a remote: takes the local's channels (a switch when it had another partner).
+        /// </summary>
         protected virtual void ConnectTo(BaseKvmExtender local)
         {
             if (VideoPartner is BaseKvmExtender old && old != local)
@@ -225,7 +237,9 @@ namespace KVM.Protocol.Classes.Extender
             Connection?.Invoke(this, new LocalRemoteExtenderEventArgs { localExtenderID = local.ExtenderID.Value, remoteExtenderID = ExtenderID.Value });
         }
 
-        /// <summary>Joins the local's multicast groups and tells both extenders their new partner on each channel.</summary>
+        /// <summary>
+        /// Joins the local's multicast groups and tells both extenders their new partner on each channel.
+        /// </summary>
         protected void Join(BaseKvmExtender local)
         {
             uint localAddress = KvmProtocol.GetAddressfromID(local.ExtenderID);
@@ -247,7 +261,9 @@ namespace KVM.Protocol.Classes.Extender
             }
         }
 
-        /// <summary>The remote's video input for a local's video output: crossed when the remote takes only the other one.</summary>
+        /// <summary>
+        /// The remote's video input for a local's video output: crossed when the remote takes only the other one.
+        /// </summary>
         private DestinationChannel InputFor(DestinationChannel output)
         {
             if (output == DestinationChannel.Video && ConnectChanelVideo1 && !ConnectChanelVideo)
@@ -279,7 +295,9 @@ namespace KVM.Protocol.Classes.Extender
             (DestinationChannel.Audio, ConnectChanelAudio), (DestinationChannel.Serial, ConnectChanelSerial)
         };
 
-        /// <summary>Disconnects a remote from its local (a local: every remote connected to it) and closes the session.</summary>
+        /// <summary>
+        /// Disconnects a remote from its local (a local: every remote connected to it) and closes the session.
+        /// </summary>
         public virtual void Disconnect(bool send, bool forMgs)
         {
             if (!IsRemote)
@@ -310,7 +328,9 @@ namespace KVM.Protocol.Classes.Extender
             Disconnection?.Invoke(this, new LocalRemoteExtenderEventArgs { localExtenderID = local.ExtenderID.Value, remoteExtenderID = ExtenderID.Value });
         }
 
-        /// <summary>An activation of the firmware the extender holds.</summary>
+        /// <summary>
+        /// An activation of the firmware the extender holds.
+        /// </summary>
         public BaseKvmUpdate CreateKvmUpdate()
         {
             return new KvmUpdate();
@@ -331,7 +351,9 @@ namespace KVM.Protocol.Classes.Extender
             Transfer(update, activate);
         }
 
-        /// <summary>Sends the firmware in pieces (none for an activation), then ends the transfer.</summary>
+        /// <summary>
+        /// Sends the firmware in pieces (none for an activation), then ends the transfer.
+        /// </summary>
         protected Task Transfer(BaseKvmUpdate update, bool activate)
         {
             UpdateStatus = UpdateStatus.Transferring;

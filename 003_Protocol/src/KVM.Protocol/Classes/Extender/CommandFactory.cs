@@ -8,7 +8,9 @@ using System.Linq;
 
 namespace KVM.Protocol.Classes.Extender
 {
-    /// <summary>Makes the commands addressed to one extender.</summary>
+    /// <summary>
+    /// Makes the commands addressed to one extender.
+    /// </summary>
     public class CommandFactory
     {
         private readonly BaseKvmExtender extender;
@@ -43,7 +45,9 @@ namespace KVM.Protocol.Classes.Extender
 
         public ITransceiveable MakeSetRequestMVCSetupCommand(byte id, uint videoIp, uint usbIp) => Make(new SetRequestMvcSetupCommand { Id = id, VideoIp = videoIp, UsbIp = usbIp });
 
-        /// <summary>A setting with its type; the value travels as text (an array's items joined by commas).</summary>
+        /// <summary>
+        /// A setting with its type; the value travels as text (an array's items joined by commas).
+        /// </summary>
         public ITransceiveable MakeSetRequestSettingCommand(string key, UvxGeneralSettingsDataType type, object value)
         {
             string text = value is IEnumerable items && value is not string ? string.Join(",", items.Cast<object>()) : value?.ToString();

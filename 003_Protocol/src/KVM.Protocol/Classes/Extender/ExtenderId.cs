@@ -1,6 +1,8 @@
 namespace KVM.Protocol.Classes.Extender
 {
-    /// <summary>The 64 bit id of an extender.</summary>
+    /// <summary>
+    /// The 64 bit id of an extender.
+    /// </summary>
     public struct ExtenderId
     {
         public ulong Value { get; set; }
@@ -22,7 +24,9 @@ namespace KVM.Protocol.Classes.Extender
         IKvmExtender VideoPartner { get; }
     }
 
-    /// <summary>A remote that shows several locals in windows; CurrentMvMonitorId picks the window the next connection fills.</summary>
+    /// <summary>
+    /// A remote that shows several locals in windows; CurrentMvMonitorId picks the window the next connection fills.
+    /// </summary>
     public interface IMultiviewExtender
     {
         byte CurrentMvMonitorId { get; set; }

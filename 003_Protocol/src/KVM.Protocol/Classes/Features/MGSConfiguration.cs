@@ -37,7 +37,13 @@ namespace KVM.Protocol.Classes.Features
 
         public static List<MGSConfiguration> AllMGSConfigurations
         {
-            get { lock (Configurations) return Configurations.ToList(); }
+            get
+            {
+                lock (Configurations)
+                {
+                    return Configurations.ToList();
+                }
+            }
         }
 
         private static uint NextFreeAddress()
@@ -53,16 +59,23 @@ namespace KVM.Protocol.Classes.Features
 
         public static void AddMGSConfiguration(MGSConfiguration configuration, bool saveToDatabase)
         {
-            lock (Configurations) Configurations.Add(configuration);
+            lock (Configurations)
+            {
+                Configurations.Add(configuration);
+            }
             if (saveToDatabase)
             {
-                using var db = new SwitchingManagerContext();
-                db.MouseGlideSwitchConfigurations.Add(ToDatabase(configuration, new DbConfiguration()));
-                db.SaveChanges();
+                using (var db = new SwitchingManagerContext())
+                {
+                    db.MouseGlideSwitchConfigurations.Add(ToDatabase(configuration, new DbConfiguration()));
+                    db.SaveChanges();
+                }
             }
         }
 
-        /// <summary>Puts the configuration in place of the one with its id, in memory and in the database.</summary>
+        /// <summary>
+        /// Puts the configuration in place of the one with its id, in memory and in the database.
+        /// </summary>
         public static void ReplaceMGSConfiguration(MGSConfiguration configuration)
         {
             lock (Configurations)
@@ -70,29 +83,36 @@ namespace KVM.Protocol.Classes.Features
                 Configurations.RemoveAll(c => c.ID == configuration.ID);
                 Configurations.Add(configuration);
             }
-            using var db = new SwitchingManagerContext();
-            var saved = db.MouseGlideSwitchConfigurations.Include(c => c.VirtualMonitors).FirstOrDefault(c => c.Guid == configuration.ID);
-            if (saved == null)
+            using (var db = new SwitchingManagerContext())
             {
-                db.MouseGlideSwitchConfigurations.Add(ToDatabase(configuration, new DbConfiguration()));
+                var saved = db.MouseGlideSwitchConfigurations.Include(c => c.VirtualMonitors).FirstOrDefault(c => c.Guid == configuration.ID);
+                if (saved == null)
+                {
+                    db.MouseGlideSwitchConfigurations.Add(ToDatabase(configuration, new DbConfiguration()));
+                }
+                else
+                {
+                    db.VirtualMonitors.RemoveRange(saved.VirtualMonitors);
+                    saved.VirtualMonitors.Clear();
+                    ToDatabase(configuration, saved);
+                }
+                db.SaveChanges();
             }
-            else
-            {
-                db.VirtualMonitors.RemoveRange(saved.VirtualMonitors);
-                saved.VirtualMonitors.Clear();
-                ToDatabase(configuration, saved);
-            }
-            db.SaveChanges();
         }
 
         public static void DeleteMGSConfiguration(MGSConfiguration configuration, bool fromDatabase)
         {
-            lock (Configurations) Configurations.Remove(configuration);
+            lock (Configurations)
+            {
+                Configurations.Remove(configuration);
+            }
             if (fromDatabase)
             {
-                using var db = new SwitchingManagerContext();
-                db.MouseGlideSwitchConfigurations.RemoveRange(db.MouseGlideSwitchConfigurations.Include(c => c.VirtualMonitors).Where(c => c.Guid == configuration.ID));
-                db.SaveChanges();
+                using (var db = new SwitchingManagerContext())
+                {
+                    db.MouseGlideSwitchConfigurations.RemoveRange(db.MouseGlideSwitchConfigurations.Include(c => c.VirtualMonitors).Where(c => c.Guid == configuration.ID));
+                    db.SaveChanges();
+                }
             }
         }
 
@@ -105,7 +125,9 @@ namespace KVM.Protocol.Classes.Features
 
         public static bool IsExtenderInConfig(BaseKvmExtender extender) => GetMGSConfigurationByExtender(extender) != null;
 
-        /// <summary>Sends the extender every virtual monitor of the configuration (inactive ones when deactivate).</summary>
+        /// <summary>
+        /// Sends the extender every virtual monitor of the configuration (inactive ones when deactivate).
+        /// </summary>
         public static void UpdateMGSConfiguredMonitor(ulong extenderId, MGSConfiguration configuration, bool deactivate, bool apply)
         {
             var extender = KvmProtocol.ExtenderManager.GetAssociatedExtender((ExtenderId)extenderId);
@@ -124,33 +146,43 @@ namespace KVM.Protocol.Classes.Features
             }
         }
 
-        /// <summary>Rebuilds the configurations in memory from the database.</summary>
+        /// <summary>
+        /// Rebuilds the configurations in memory from the database.
+        /// </summary>
         public static void LoadAllFromDatabase()
         {
-            using var db = new SwitchingManagerContext();
-            var saved = db.MouseGlideSwitchConfigurations.Include(c => c.VirtualMonitors).ToList();
-            ClearAllConfigurations();
-            foreach (var entry in saved)
+            using (var db = new SwitchingManagerContext())
             {
-                var configuration = new MGSConfiguration(entry.Guid, entry.Name, entry.MulticastAddress);
-                foreach (var monitor in entry.VirtualMonitors.OrderBy(m => m.MonitorId))
+                var saved = db.MouseGlideSwitchConfigurations.Include(c => c.VirtualMonitors).ToList();
+                ClearAllConfigurations();
+                foreach (var entry in saved)
                 {
-                    var extender = KvmProtocol.ExtenderManager.GetAssociatedExtender((ExtenderId)monitor.ExtenderId);
-                    configuration.ConfiguredVirtualMonitors.Add(new VirtualMonitor
+                    var configuration = new MGSConfiguration(entry.Guid, entry.Name, entry.MulticastAddress);
+                    foreach (var monitor in entry.VirtualMonitors.OrderBy(m => m.MonitorId))
                     {
-                        id = monitor.MonitorId, active = 1, X = monitor.X, Y = monitor.Y, W = monitor.W, H = monitor.H, HasUsb = monitor.HasUsb,
-                        ExtenderId = monitor.ExtenderId, Extender = extender as IMouseGlideNSwitchExtender,
-                        monitor_mac = KvmProtocol.GetAddressfromID((ExtenderId)monitor.ExtenderId),
-                        usb_dst_ip = extender == null ? 0 : KvmProtocol.GetAddressfromID(extender.UsbPartnerID)
-                    });
+                        var extender = KvmProtocol.ExtenderManager.GetAssociatedExtender((ExtenderId)monitor.ExtenderId);
+                        configuration.ConfiguredVirtualMonitors.Add(new VirtualMonitor
+                        {
+                            id = monitor.MonitorId, active = 1, X = monitor.X, Y = monitor.Y, W = monitor.W, H = monitor.H, HasUsb = monitor.HasUsb,
+                            ExtenderId = monitor.ExtenderId, Extender = extender as IMouseGlideNSwitchExtender,
+                            monitor_mac = KvmProtocol.GetAddressfromID((ExtenderId)monitor.ExtenderId),
+                            usb_dst_ip = extender == null ? 0 : KvmProtocol.GetAddressfromID(extender.UsbPartnerID)
+                        });
+                    }
+                    lock (Configurations)
+                    {
+                        Configurations.Add(configuration);
+                    }
                 }
-                lock (Configurations) Configurations.Add(configuration);
             }
         }
 
         public static void ClearAllConfigurations()
         {
-            lock (Configurations) Configurations.Clear();
+            lock (Configurations)
+            {
+                Configurations.Clear();
+            }
         }
 
         private static DbConfiguration ToDatabase(MGSConfiguration configuration, DbConfiguration entry)
@@ -166,7 +198,9 @@ namespace KVM.Protocol.Classes.Features
         }
     }
 
-    /// <summary>One extender's monitor in a mouse glide &amp; switch configuration.</summary>
+    /// <summary>
+    /// One extender's monitor in a mouse glide &amp; switch configuration.
+    /// </summary>
     public class VirtualMonitor
     {
         private ulong extenderId;

@@ -2,13 +2,17 @@ using KVM.Protocol.EnumCollection;
 
 namespace KVM.Protocol.ControlProtocolCommands.GetRequest
 {
-    /// <summary>A request for information; the extender answers with the response of the same sub-command.</summary>
+    /// <summary>
+    /// A request for information; the extender answers with the response of the same sub-command.
+    /// </summary>
     public abstract class GetRequestBaseCommand : ControlCommand
     {
         public override byte Command => GetRequest;
     }
 
-    /// <summary>Status request; DeviceID 0 asks every extender.</summary>
+    /// <summary>
+    /// Status request; DeviceID 0 asks every extender.
+    /// </summary>
     public class GetRequestStatusCommand : GetRequestBaseCommand
     {
         public override byte SubCommand => 1;

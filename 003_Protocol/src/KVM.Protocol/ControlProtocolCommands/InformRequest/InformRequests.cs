@@ -1,6 +1,8 @@
 namespace KVM.Protocol.ControlProtocolCommands.InformRequest
 {
-    /// <summary>A request an extender sends on its own, from a user at its console.</summary>
+    /// <summary>
+    /// A request an extender sends on its own, from a user at its console.
+    /// </summary>
     public abstract class InformRequestBaseCommand : ControlCommand
     {
         public const byte InformRequestGetDevListCommand = 1;

@@ -4,7 +4,9 @@ using KVM.Protocol.EnumCollection;
 
 namespace KVM.Protocol.ControlProtocolCommands.Response
 {
-    /// <summary>What an extender answers; DeviceID is the answering extender.</summary>
+    /// <summary>
+    /// What an extender answers; DeviceID is the answering extender.
+    /// </summary>
     public abstract class ResponseBaseCommand : ControlCommand
     {
         public override byte Command => Response;
@@ -14,7 +16,9 @@ namespace KVM.Protocol.ControlProtocolCommands.Response
     {
         public override byte SubCommand => 1;
         public byte ConnectionStatus { get; set; }
-        /// <summary>The hardware code.</summary>
+        /// <summary>
+        /// The hardware code.
+        /// </summary>
         public uint DeviceType { get; set; }
         public uint FirmwareVersion { get; set; }
         public uint VideoPartnerIP { get; set; }
@@ -29,11 +33,15 @@ namespace KVM.Protocol.ControlProtocolCommands.Response
         public byte UsbURIMode { get; set; }
         public byte UsbStatus { get; set; }
         public string Name { get; set; }
-        /// <summary>A received firmware that is not yet running.</summary>
+        /// <summary>
+        /// A received firmware that is not yet running.
+        /// </summary>
         public uint SavedVersion { get; set; }
         public ushort VideoWidth { get; set; }
         public ushort VideoHeight { get; set; }
-        /// <summary>The names of a scalable extender's configurations, by index.</summary>
+        /// <summary>
+        /// The names of a scalable extender's configurations, by index.
+        /// </summary>
         public string[] ScalableConfigurations { get; set; }
     }
 
@@ -60,7 +68,9 @@ namespace KVM.Protocol.ControlProtocolCommands.Response
         public uint Data { get; set; }
     }
 
-    /// <summary>Who is logged in at the extender.</summary>
+    /// <summary>
+    /// Who is logged in at the extender.
+    /// </summary>
     public class ResponseSetRequestLoginCommand : ResponseBaseCommand
     {
         public override byte SubCommand => 6;
@@ -88,7 +98,9 @@ namespace KVM.Protocol.ControlProtocolCommands.Response
     {
         public override byte SubCommand => 11;
         public uint Index { get; set; }
-        /// <summary>Its Extender is the answering extender.</summary>
+        /// <summary>
+        /// Its Extender is the answering extender.
+        /// </summary>
         public VirtualMonitor VirtualMonitor { get; set; }
     }
 

@@ -4,13 +4,17 @@ using KVM.Protocol.EnumCollection;
 
 namespace KVM.Protocol.ControlProtocolCommands.SetRequest
 {
-    /// <summary>A command that changes the extender; it answers with ResponseSetRequestCommand.</summary>
+    /// <summary>
+    /// A command that changes the extender; it answers with ResponseSetRequestCommand.
+    /// </summary>
     public abstract class SetRequestBaseCommand : ControlCommand
     {
         public override byte Command => SetRequest;
     }
 
-    /// <summary>Where the extender sends (local) or takes (remote) a channel from; PartnerID names the extender behind the address.</summary>
+    /// <summary>
+    /// Where the extender sends (local) or takes (remote) a channel from; PartnerID names the extender behind the address.
+    /// </summary>
     public class SetRequestDestinationCommand : SetRequestBaseCommand
     {
         public override byte SubCommand => 1;
@@ -35,7 +39,9 @@ namespace KVM.Protocol.ControlProtocolCommands.SetRequest
         public uint MgsMulticastAddress { get; set; }
     }
 
-    /// <summary>Fills a multiview window with a local's video and USB.</summary>
+    /// <summary>
+    /// Fills a multiview window with a local's video and USB.
+    /// </summary>
     public class SetRequestMvcSetupCommand : SetRequestBaseCommand
     {
         public override byte SubCommand => 4;
@@ -86,7 +92,9 @@ namespace KVM.Protocol.ControlProtocolCommands.SetRequest
         public string Name { get; set; }
     }
 
-    /// <summary>Connects a gateway to a virtual machine (Connect) or drops it.</summary>
+    /// <summary>
+    /// Connects a gateway to a virtual machine (Connect) or drops it.
+    /// </summary>
     public class SetRequestVirtualMachineCommand : SetRequestBaseCommand
     {
         public override byte SubCommand => 11;
@@ -103,7 +111,9 @@ namespace KVM.Protocol.ControlProtocolCommands.SetRequest
         public uint Index { get; set; }
     }
 
-    /// <summary>A piece of a firmware file.</summary>
+    /// <summary>
+    /// A piece of a firmware file.
+    /// </summary>
     public class SetRequestUpdateDataCommand : SetRequestBaseCommand
     {
         public override byte SubCommand => 13;
@@ -112,7 +122,9 @@ namespace KVM.Protocol.ControlProtocolCommands.SetRequest
         public byte[] Data { get; set; }
     }
 
-    /// <summary>Ends a transfer (the extender saves the firmware); Activate runs the saved firmware.</summary>
+    /// <summary>
+    /// Ends a transfer (the extender saves the firmware); Activate runs the saved firmware.
+    /// </summary>
     public class SetRequestUpdateFinishCommand : SetRequestBaseCommand
     {
         public override byte SubCommand => 14;

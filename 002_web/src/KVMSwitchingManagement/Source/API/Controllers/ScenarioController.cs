@@ -24,31 +24,36 @@ namespace API.Controllers
 		[HttpGet]
 		public IActionResult Get()
 		{
-			return _scenarioService.GetAllScenarios(GetRequestSenderUserID());
+			IActionResult result = _scenarioService.GetAllScenarios(GetRequestSenderUserID());
+			return result;
 		}
 
 		[HttpPost("saveactual")]
 		public IActionResult SaveActual([FromQuery] string name)
 		{
-			return _scenarioService.SaveActualScenario(name, GetRequestSenderUserID());
+			IActionResult result = _scenarioService.SaveActualScenario(name, GetRequestSenderUserID());
+			return result;
 		}
 
 		[HttpPost("savesub")]
 		public IActionResult SaveSub([FromBody] JsonScenario jsonScenario)
 		{
-			return _scenarioService.SaveSubScenario(jsonScenario, GetRequestSenderUserID());
+			IActionResult result = _scenarioService.SaveSubScenario(jsonScenario, GetRequestSenderUserID());
+			return result;
 		}
 
 		[HttpPost("apply")]
 		public IActionResult Apply([FromQuery] string id)
 		{
-			return _scenarioService.ApplyScenario(id);
+			IActionResult result = _scenarioService.ApplyScenario(id);
+			return result;
 		}
 
 		[HttpDelete("delete")]
 		public IActionResult Delete([FromQuery] string id)
 		{
-			return _scenarioService.DeleteScenario(id);
+			IActionResult result = _scenarioService.DeleteScenario(id);
+			return result;
 		}
 
 		private long GetRequestSenderUserID()

@@ -20,43 +20,50 @@ namespace API.Controllers
 		[HttpPost]
 		public IActionResult SetRequest()
 		{
-			return _setRequestService.SetRequest();
+			IActionResult result = _setRequestService.SetRequest();
+			return result;
 		}
 
 		[HttpPost("destination")]
 		public IActionResult SetRequestDestination([FromBody] SetRequest setRequest)
 		{
-			return _setRequestService.SetRequestDestination(setRequest);
+			IActionResult result = _setRequestService.SetRequestDestination(setRequest);
+			return result;
 		}
 
 		[HttpPost("login")]
 		public IActionResult SetRequestLogin([FromBody] SetRequest setRequest)
 		{
-			return _setRequestService.SetRequestLogin(setRequest);
+			IActionResult result = _setRequestService.SetRequestLogin(setRequest);
+			return result;
 		}
 
 		[HttpPost("set_request_mgs_setup")]
 		public IActionResult SetRequestMgsSetup([FromBody] SetRequest setRequest)
 		{
-			return _setRequestService.SetRequestMgsSetup(setRequest);
+			IActionResult result = _setRequestService.SetRequestMgsSetup(setRequest);
+			return result;
 		}
 
 		[HttpPost("set_request_mvc_setup")]
 		public IActionResult SetRequestMvcSetup([FromBody] SetRequest setRequest)
 		{
-			return _setRequestService.SetRequestMvcSetup(setRequest);
+			IActionResult result = _setRequestService.SetRequestMvcSetup(setRequest);
+			return result;
 		}
 
 		[HttpPost("set_request_setting")]
 		public IActionResult SetRequestSetting([FromBody] SetRequest setRequest)
 		{
-			return _setRequestService.SetRequestSetting(setRequest);
+			IActionResult result = _setRequestService.SetRequestSetting(setRequest);
+			return result;
 		}
 
 		[HttpPost("set_request_sharelist")]
 		public IActionResult SetRequestShareList([FromBody] SetRequest setRequest)
 		{
-			return _setRequestService.SetRequestShareList(setRequest);
+			IActionResult result = _setRequestService.SetRequestShareList(setRequest);
+			return result;
 		}
 	}
 }

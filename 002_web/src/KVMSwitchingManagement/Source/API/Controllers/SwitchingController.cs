@@ -23,85 +23,99 @@ namespace API.Controllers
 		[HttpPost("connections")]
 		public IActionResult Connections([FromBody] ConnectionsJson connections)
 		{
-			return _switchingService.Connections(connections, getUserOfRequest());
+			IActionResult result = _switchingService.Connections(connections, getUserOfRequest());
+			return result;
 		}
 
 		[HttpPost("connectionscrossover")]
 		public IActionResult ConnectionsCrossover([FromBody] ConnectionsJson connections)
 		{
-			return _switchingService.ConnectionsCrossover(connections, getUserOfRequest());
+			IActionResult result = _switchingService.ConnectionsCrossover(connections, getUserOfRequest());
+			return result;
 		}
 
 		[HttpPost("disconnect")]
 		public IActionResult Disconnect([FromBody] ConnectionsJson connections)
 		{
-			return _switchingService.Disconnect(connections, getUserOfRequest());
+			IActionResult result = _switchingService.Disconnect(connections, getUserOfRequest());
+			return result;
 		}
 
 		[HttpPost("disconnectallvirtualmonitors")]
 		public IActionResult DisconnectAllVirtualMonitors([FromQuery] string id)
 		{
-			return _switchingService.DisconnectAllVirtualMonitors(id, getUserOfRequest());
+			IActionResult result = _switchingService.DisconnectAllVirtualMonitors(id, getUserOfRequest());
+			return result;
 		}
 
 		[HttpPost("mgs")]
 		public IActionResult Mgs([FromQuery] string id, [FromQuery] string name, [FromBody(EmptyBodyBehavior = EmptyBodyBehavior.Allow)] List<MgsVirtualMonitor> monitorList)
 		{
-			return _switchingService.Mgs(id, name ?? string.Empty, monitorList, getUserOfRequest());
+			IActionResult result = _switchingService.Mgs(id, name ?? string.Empty, monitorList, getUserOfRequest());
+			return result;
 		}
 
 		[HttpGet("getmgsconfig")]
 		public IActionResult GetMgsConfig()
 		{
-			return _switchingService.GetMgsConfig();
+			IActionResult result = _switchingService.GetMgsConfig();
+			return result;
 		}
 
 		[HttpPost("deletemgsconfig")]
 		public IActionResult DeleteMgsConfig([FromQuery] string id)
 		{
-			return _switchingService.DeleteMgsConfig(id, getUserOfRequest());
+			IActionResult result = _switchingService.DeleteMgsConfig(id, getUserOfRequest());
+			return result;
 		}
 
 		[HttpGet("getscalableconfigs")]
 		public IActionResult GetScalableConfigs([FromQuery] string id)
 		{
-			return _switchingService.GetScalableConfigsForExtender(id);
+			IActionResult result = _switchingService.GetScalableConfigsForExtender(id);
+			return result;
 		}
 
 		[HttpPost("renamescalableconfig")]
 		public IActionResult RenameScalableConfig([FromBody] ScalableConfigurationJson configuration)
 		{
-			return _switchingService.RenameScalableConfiguration(configuration, getUserOfRequest());
+			IActionResult result = _switchingService.RenameScalableConfiguration(configuration, getUserOfRequest());
+			return result;
 		}
 
 		[HttpPost("applyscalableconfig")]
 		public IActionResult ApplyScalableConfig([FromQuery] string id, [FromQuery] int index)
 		{
-			return _switchingService.ApplyScalableConfiguration(id, index, getUserOfRequest());
+			IActionResult result = _switchingService.ApplyScalableConfiguration(id, index, getUserOfRequest());
+			return result;
 		}
 
 		[HttpGet("virtualmachines")]
 		public IActionResult GetVirtualMachines()
 		{
-			return _switchingService.GetVirtualMachines();
+			IActionResult result = _switchingService.GetVirtualMachines();
+			return result;
 		}
 
 		[HttpGet("freevirtualmachines")]
 		public IActionResult GetFreeVirtualMachines()
 		{
-			return _switchingService.GetFreeVirtualMachines();
+			IActionResult result = _switchingService.GetFreeVirtualMachines();
+			return result;
 		}
 
 		[HttpPost("connectgwtovm")]
 		public IActionResult ConnectGwToVm([FromQuery] string id, [FromQuery] string vmName)
 		{
-			return _switchingService.ConnectGwToVirtualMachine(id, vmName, getUserOfRequest());
+			IActionResult result = _switchingService.ConnectGwToVirtualMachine(id, vmName, getUserOfRequest());
+			return result;
 		}
 
 		[HttpPost("disconnectgwfromvm")]
 		public IActionResult DisconnectGwFromVm([FromQuery] string vmName)
 		{
-			return _switchingService.DisconnectGwAndVirtualMachine(vmName, getUserOfRequest());
+			IActionResult result = _switchingService.DisconnectGwAndVirtualMachine(vmName, getUserOfRequest());
+			return result;
 		}
 	}
 }

@@ -22,25 +22,29 @@ namespace API.Controllers
 		[HttpPost("sendupdate")]
 		public IActionResult SendUpdate([FromQuery] string id, [FromForm] FileUploadApi files)
 		{
-			return _updateService.SendUpdate(files, id, getUserOfRequest());
+			IActionResult result = _updateService.SendUpdate(files, id, getUserOfRequest());
+			return result;
 		}
 
 		[HttpPost("sendandactivate")]
 		public IActionResult SendAndActivate([FromQuery] string id, [FromForm] FileUploadApi files)
 		{
-			return _updateService.SendAndActivateUpdate(files, id, getUserOfRequest());
+			IActionResult result = _updateService.SendAndActivateUpdate(files, id, getUserOfRequest());
+			return result;
 		}
 
 		[HttpPost("activate")]
 		public IActionResult Activate([FromQuery] string id)
 		{
-			return _updateService.ActivateUpdate(id, getUserOfRequest());
+			IActionResult result = _updateService.ActivateUpdate(id, getUserOfRequest());
+			return result;
 		}
 
 		[HttpGet("status")]
 		public IActionResult Status([FromQuery] string[] extenderIds)
 		{
-			return _updateService.Status(extenderIds);
+			IActionResult result = _updateService.Status(extenderIds);
+			return result;
 		}
 	}
 }

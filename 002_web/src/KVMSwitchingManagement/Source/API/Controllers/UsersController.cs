@@ -34,43 +34,50 @@ namespace API.Controllers
 		[HttpPost("addrole")]
 		public IActionResult AddRole([FromBody] JsonUserRole jsonUserRole)
 		{
-			return _userService.AddRole(jsonUserRole);
+			IActionResult result = _userService.AddRole(jsonUserRole);
+			return result;
 		}
 
 		[HttpGet("roles")]
 		public IActionResult GetRoles()
 		{
-			return _userService.GetRoles();
+			IActionResult result = _userService.GetRoles();
+			return result;
 		}
 
 		[HttpPost("debug")]
 		public IActionResult Debug()
 		{
-			return _userService.Debug();
+			IActionResult result = _userService.Debug();
+			return result;
 		}
 
 		[HttpPost("addextenders")]
 		public IActionResult AddExtenders([FromBody] JsonUser jsonUser)
 		{
-			return _userService.AddExtenders(jsonUser);
+			IActionResult result = _userService.AddExtenders(jsonUser);
+			return result;
 		}
 
 		[HttpPost("addfavextenders")]
 		public IActionResult AddFavExtenders([FromBody] JsonUser jsonUser)
 		{
-			return _userService.AddFavExtenders(jsonUser);
+			IActionResult result = _userService.AddFavExtenders(jsonUser);
+			return result;
 		}
 
 		[HttpDelete("removeuser")]
 		public IActionResult RemoveUser([FromQuery] string id)
 		{
-			return _userService.RemoveUser(id);
+			IActionResult result = _userService.RemoveUser(id);
+			return result;
 		}
 
 		[HttpGet("sessions")]
 		public IActionResult GetSessions()
 		{
-			return _userService.GetSessions();
+			IActionResult result = _userService.GetSessions();
+			return result;
 		}
 	}
 }

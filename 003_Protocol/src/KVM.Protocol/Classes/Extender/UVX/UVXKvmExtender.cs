@@ -5,12 +5,16 @@ using System.Linq;
 
 namespace KVM.Protocol.Classes.Extender.UVX
 {
-    /// <summary>A UVX extender; a UVX remote is multiview: it shows locals in windows (1, 2, …) beside its main connection.</summary>
+    /// <summary>
+    /// A UVX extender; a UVX remote is multiview: it shows locals in windows (1, 2, …) beside its main connection.
+    /// </summary>
     public abstract class BaseUVXKvmExtender : BaseKvmExtender, IMouseGlideNSwitchExtender, IMultiviewExtender
     {
         private readonly Dictionary<byte, BaseKvmExtender> windows = new Dictionary<byte, BaseKvmExtender>();
 
-        /// <summary>The window the next connection fills; 0 is the main connection.</summary>
+        /// <summary>
+        /// The window the next connection fills; 0 is the main connection.
+        /// </summary>
         public byte CurrentMvMonitorId { get; set; }
 
         protected override void ConnectTo(BaseKvmExtender local)
@@ -31,7 +35,9 @@ namespace KVM.Protocol.Classes.Extender.UVX
             OnConnection(local);
         }
 
-        /// <summary>Closes one window; the session closes with the last connection.</summary>
+        /// <summary>
+        /// Closes one window; the session closes with the last connection.
+        /// </summary>
         public void DisconnectMvMonitor(bool send, byte monitorId, bool closeSession)
         {
             if (!windows.Remove(monitorId, out var local))
@@ -64,7 +70,9 @@ namespace KVM.Protocol.Classes.Extender.UVX
     {
     }
 
-    /// <summary>The type of a UVX setting's value.</summary>
+    /// <summary>
+    /// The type of a UVX setting's value.
+    /// </summary>
     public enum UvxGeneralSettingsDataType : uint
     {
         Bool = 0,

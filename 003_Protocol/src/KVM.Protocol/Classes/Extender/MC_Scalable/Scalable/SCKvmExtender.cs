@@ -4,12 +4,16 @@ using System.Linq;
 
 namespace KVM.Protocol.Classes.Extender.MC_Scalable.Scalable
 {
-    /// <summary>A scalable extender: it holds configurations of its screen that it can apply.</summary>
+    /// <summary>
+    /// A scalable extender: it holds configurations of its screen that it can apply.
+    /// </summary>
     public class SCKvmExtender : BaseKvmExtender, IMouseGlideNSwitchExtender
     {
         public List<ScalableConfiguration> ScalableConfigurations { get; } = new List<ScalableConfiguration>();
 
-        /// <summary>Takes the configurations the extender reports; a known index keeps its (maybe renamed) name.</summary>
+        /// <summary>
+        /// Takes the configurations the extender reports; a known index keeps its (maybe renamed) name.
+        /// </summary>
         internal void UpdateConfigurations(string[] names)
         {
             for (uint index = 0; index < names.Length; index++)
