@@ -9,7 +9,7 @@ namespace API.Tests
 {
     public class AdvancedModeBackend : Backend
     {
-        public AdvancedModeBackend() : base("{\"APIAdvancedMode\": true, \"ExtenderTTLTimerIntervall\": 600, \"ExtenderTTL\": 1200}", "101:easy-local", "201:uvx-remote")
+        public AdvancedModeBackend() : base("{\"APIAdvancedMode\": true, \"ExtenderTTLTimerIntervall\": 600, \"ExtenderTTL\": 1200}", "101:easy-local", "201:uvx-remote", "2001:uvx-remote")
         {
         }
     }
@@ -90,11 +90,12 @@ namespace API.Tests
         [Fact]
         public void MultiviewSetupIsSetAndGot()
         {
-            Assert.Equal(HttpStatusCode.OK, backend.Post("SetRequest/set_request_mvc_setup", new { Id = "201", VideoIp = "4009754625", Usb_Dest_Ip = "16777343" }).Status);
-            Backend.WaitFor(() => backend.Device(201).MultiviewWindows.ContainsKey(201));
+            Assert.Equal(HttpStatusCode.OK, backend.Post("SetRequest/set_request_mvc_setup", new { Id = "2001", Index = "2", VideoIp = "239.1.0.1", Usb_Dest_Ip = "127.0.0.1" }).Status);
+            Backend.WaitFor(() => backend.Device(2001).MultiviewWindows.ContainsKey(2));
 
-            Assert.Equal(HttpStatusCode.OK, backend.Get("GetRequest/get_request_mvc_setup?id=201").Status);
-            Assert.Equal(new[] { "201", "4009754625", "16777343" }, Response(201, "ResponseGetRequestMvcSetup"));
+            Assert.Equal(HttpStatusCode.OK, backend.Get("GetRequest/get_request_mvc_setup?id=2001&index=2").Status);
+            // the addresses as the extenders take them: their bytes read as a little endian number
+            Assert.Equal(new[] { "2", "16777711", "16777343" }, Response(2001, "ResponseGetRequestMvcSetup"));
         }
 
         [Fact]

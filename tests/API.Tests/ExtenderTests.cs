@@ -1,4 +1,5 @@
 using KVM.Protocol.PermissionSystem;
+using Microsoft.AspNetCore.Identity;
 using System;
 using System.Linq;
 using System.Net;
@@ -160,10 +161,20 @@ namespace API.Tests
             backend.Post("RoleBased/editUser", new { Id = id, Username = "operator", Role = "GroupAdmin" });
             Assert.Contains("\"role\":\"GroupAdmin\"", backend.Get($"RoleBased/getuserbyid?id={id}").Body);
             Assert.Contains("\"username\":\"operator\"", backend.Get("RoleBased/getusers").Body);
+            Assert.True(StoredPasswordIs(id, "pw"));
+            backend.Post("RoleBased/editUser", new { Id = id, Username = "operator", Password = "new" });
+            Assert.True(StoredPasswordIs(id, "new"));
 
             Assert.Equal(HttpStatusCode.OK, backend.Delete($"RoleBased/removeuserbyid?id={id}").Status);
             Assert.Equal(HttpStatusCode.NotFound, backend.Delete($"RoleBased/removeuserbyid?id={id}").Status);
             Assert.Null(User.GetById((int)id));
+        }
+
+        /// <summary>True when the saved password is a hash, not the password itself, and the password matches it.</summary>
+        private bool StoredPasswordIs(long id, string password)
+        {
+            var stored = Backend.Json(backend.Get($"RoleBased/getuserbyid?id={id}").Body).GetProperty("password").GetString();
+            return stored != password && new PasswordHasher<Database.Model.User>().VerifyHashedPassword(null, stored, password) != PasswordVerificationResult.Failed;
         }
 
         [Fact]
@@ -171,6 +182,8 @@ namespace API.Tests
         {
             Assert.Equal(HttpStatusCode.MethodNotAllowed, backend.Delete("RoleBased/removeuserbyid?id=1").Status);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, backend.Post("RoleBased/editUser", new { Id = 1, Username = "admin", Role = "User" }).Status);
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, backend.Post("RoleBased/editUser", new { Id = 1, Username = "root", Role = "User" }).Status);
+            Assert.Contains("\"role\":\"UniversalAdmin\"", backend.Get("RoleBased/getuserbyid?id=1").Body);
             Assert.Equal(HttpStatusCode.Forbidden, backend.As(99, "User", () => backend.Post("RoleBased/creategroup", new { Name = "x" })).Status);
         }
 
@@ -200,6 +213,7 @@ namespace API.Tests
             Assert.Equal(new[] { "1001", "2001" }, User.GetById((int)id).AllowedExtenders.Select(e => e.Id));
             Assert.Equal(HttpStatusCode.OK, backend.Post("Users/addfavextenders", new { id = id.ToString(), favExtenderIds = new[] { "2001" } }).Status);
             Assert.Equal("2001", User.GetById((int)id).FavoriteExtenders[1].Id);
+            Assert.Equal(2, User.GetById((int)id).AllowedExtenders.Count);
 
             Assert.Equal(HttpStatusCode.NotFound, backend.Delete("Users/removeuser?id=1").Status);
             Assert.Equal(HttpStatusCode.OK, backend.Delete($"Users/removeuser?id={id}").Status);

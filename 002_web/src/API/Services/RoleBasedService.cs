@@ -8,6 +8,7 @@ using log4net;
 using log4net.Repository.Hierarchy;
 using KVM.Protocol.Classes.Extender;
 using KVM.Protocol.PermissionSystem;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -390,6 +391,7 @@ namespace API.Services
                 if (u == null)
                 {
                     var newUser = Mapper.Map<Database.Model.User>(user);
+                    newUser.Password = user.Password == null ? null : new PasswordHasher<Database.Model.User>().HashPassword(newUser, user.Password);
                     var groupAdminResult = context.Users.Include(x => x.Groups).Where(x => x.Id == (ulong)RequestSenderUserID).FirstOrDefault();
 
                     if (groupAdminResult != null && groupAdminResult.Role == "GroupAdmin")
@@ -404,7 +406,7 @@ namespace API.Services
                     response = user;
                     response.Id = (long)newUser.Id;
 
-                    var runtimeUser = new RuntimeUser((int)user.Id, user.Username, user.Password) { RoleString = user.Role };
+                    var runtimeUser = new RuntimeUser((int)user.Id, user.Username, newUser.Password) { RoleString = user.Role };
 
                     if (user.Role == "UniversalAdmin")
                         runtimeUser.IsAdmin = true;
@@ -422,7 +424,7 @@ namespace API.Services
 
                 if (user.Password != null && user.Password != String.Empty)
                 {
-                    resultSet.Password = user.Password;
+                    resultSet.Password = new PasswordHasher<Database.Model.User>().HashPassword(resultSet, user.Password);
                 }
 
                 if (user.Role != null && user.Role != String.Empty)

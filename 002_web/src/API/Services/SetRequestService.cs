@@ -165,9 +165,9 @@ namespace API.Services
                     return new NotFoundResult();
                 }
 
-                var id = Convert.ToByte(setRequest.Id);
-                var videoIp = Convert.ToUInt32(setRequest.VideoIp);
-                var usbIp = Convert.ToUInt32(setRequest.Usb_Dest_Ip);
+                var id = Convert.ToByte(setRequest.Index);
+                var videoIp = BitConverter.ToUInt32(IPAddress.Parse(setRequest.VideoIp).GetAddressBytes(), 0);
+                var usbIp = BitConverter.ToUInt32(IPAddress.Parse(setRequest.Usb_Dest_Ip).GetAddressBytes(), 0);
 
                 KvmProtocol.Send(extender.ExtenderID,
                                 extender

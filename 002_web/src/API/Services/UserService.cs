@@ -9,6 +9,7 @@ using KVM.Protocol;
 using KVM.Protocol.Classes.Extender;
 using KVM.Protocol.PermissionSystem;
 using log4net;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
@@ -119,10 +120,10 @@ namespace API.Services
             Database.Model.User foundUser = null;
             using (var dbContext = new SwitchingManagerContext())
             {
-                foundUser = dbContext.Users.FirstOrDefault(x => x.Username == userToAuthenticate.Username && x.Password == userToAuthenticate.Password);
+                foundUser = dbContext.Users.FirstOrDefault(x => x.Username == userToAuthenticate.Username);
             }
 
-            if (foundUser is null)
+            if (foundUser?.Password is null || new PasswordHasher<Database.Model.User>().VerifyHashedPassword(foundUser, foundUser.Password, userToAuthenticate.Password) == PasswordVerificationResult.Failed)
             {
                 return null;
             }
@@ -168,7 +169,7 @@ namespace API.Services
             }
 
             KVM.Protocol.PermissionSystem.User user = Authority.GetUsers().FirstOrDefault(x => x.Id == uint.Parse(jsonUser.id));
-            user.AllowedExtenders.Clear();
+            user.FavoriteExtenders.Clear();
 
             List<BaseKvmExtender> kvmExtenders = new List<BaseKvmExtender>();
 

@@ -39,9 +39,9 @@ namespace API.Controllers
 		}
 
 		[HttpGet("get_request_mvc_setup")]
-		public IActionResult GetRequestMVCSetup([FromQuery] string id)
+		public IActionResult GetRequestMVCSetup([FromQuery] string id, [FromQuery] byte index)
 		{
-			IActionResult result = _getRequestService.GetRequestMVCSetup(id);
+			IActionResult result = _getRequestService.GetRequestMVCSetup(id, index);
 			return result;
 		}
 

@@ -203,7 +203,7 @@ namespace API.Controllers
 		[HttpPost("editUser")]
 		public IActionResult EditUser([FromBody] User user)
 		{	
-			if(user.Username == "admin" && user.Role != "UniversalAdmin")
+			if(_roleBasedService.GetUserByID(user.Id)?.Username == "admin" && user.Role != "UniversalAdmin")
 			{
 				return new ContentResult() { StatusCode = StatusCodes.Status405MethodNotAllowed, Content = "Not allowed to change role of: admin" };
 			}

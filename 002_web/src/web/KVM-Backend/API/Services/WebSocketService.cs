@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -11,6 +12,7 @@ using API.Services.Payload;
 using API.WebSockets;
 using Protocol = KVM.Protocol;
 using KVM.Protocol.Classes;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace API.Services
@@ -21,13 +23,14 @@ namespace API.Services
     /// </summary>
     public class WebSocketService : IWebSocketService
     {
-        private Dictionary<string, WebSocket> _clients;
+        private ConcurrentDictionary<string, WebSocket> _clients;
+        private readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> _sendLocks = new ConditionalWeakTable<WebSocket, SemaphoreSlim>();
 
         //Flag to discard new websocket requests (will be used for redundancy changes)
         public bool DiscardNewWebSockets;
         public WebSocketService()
         {
-            _clients = new Dictionary<string, WebSocket>();
+            _clients = new ConcurrentDictionary<string, WebSocket>();
             Protocol.KvmProtocol.RedundancyStatusChanged += RedundancyChanged;
             Protocol.InterMangerCom.RedundancyStatusChanged += RedundancyChanged;
         }
@@ -58,7 +61,8 @@ namespace API.Services
             try
             {
                 id = GenerateId();
-                _clients.Add(id, socket);
+                if (!_clients.TryAdd(id, socket))
+                    return;
                 SendClientTheirId(id, socket).Wait();
 
                 while (socket.State == WebSocketState.Open)
@@ -84,8 +88,8 @@ namespace API.Services
             }
             finally
             {
-                if (id != null && _clients.TryGetValue(id, out var registered) && registered == socket)
-                    _clients.Remove(id);
+                if (id != null)
+                    _clients.TryRemove(new KeyValuePair<string, WebSocket>(id, socket));
             }
         }
 
@@ -243,7 +247,7 @@ namespace API.Services
         }
 
         /// <summary>
-        /// Sends a message to the given clients
+        /// Sends a message to the given clients, one send at a time on each socket (a websocket takes no parallel sends)
         /// </summary>
         /// <param name="message"></param>
         /// <param name="socketsToSendTo"></param>
@@ -254,7 +258,19 @@ namespace API.Services
             {
                 var messageBytes = Encoding.ASCII.GetBytes(message);
                 var responseBuffer = new ArraySegment<byte>(messageBytes, 0, messageBytes.Length);
-                await socket.SendAsync(responseBuffer, WebSocketMessageType.Text, true, CancellationToken.None);
+                var sendLock = _sendLocks.GetValue(socket, s => new SemaphoreSlim(1, 1));
+                await sendLock.WaitAsync();
+                try
+                {
+                    await socket.SendAsync(responseBuffer, WebSocketMessageType.Text, true, CancellationToken.None);
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    sendLock.Release();
+                }
             }
         }
 

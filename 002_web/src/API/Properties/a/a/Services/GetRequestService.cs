@@ -63,7 +63,7 @@ namespace API.Services
             return new OkResult();
         }
 
-        public IActionResult GetRequestMVCSetup(string id)
+        public IActionResult GetRequestMVCSetup(string id, byte index)
         {
             try
             {
@@ -75,7 +75,7 @@ namespace API.Services
                 var setRequest = id;
                 var e = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(setRequest));
 
-                KvmProtocol.Send(e.ExtenderID, e.CommandFactory.MakeGetRequestMVCSetupCommand(Convert.ToByte(setRequest)), KVM.Protocol.EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
+                KvmProtocol.Send(e.ExtenderID, e.CommandFactory.MakeGetRequestMVCSetupCommand(index), KVM.Protocol.EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
             catch (Exception e)
             {
