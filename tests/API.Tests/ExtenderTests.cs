@@ -180,6 +180,7 @@ namespace API.Tests
         [Fact]
         public void TheAdminCannotBeRemovedOrDemoted()
         {
+            Assert.True(StoredPasswordIs(1, "admin"));
             Assert.Equal(HttpStatusCode.MethodNotAllowed, backend.Delete("RoleBased/removeuserbyid?id=1").Status);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, backend.Post("RoleBased/editUser", new { Id = 1, Username = "admin", Role = "User" }).Status);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, backend.Post("RoleBased/editUser", new { Id = 1, Username = "root", Role = "User" }).Status);

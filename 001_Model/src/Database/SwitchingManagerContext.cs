@@ -39,7 +39,8 @@ namespace Database
             modelBuilder.Entity<MultiheadGroup>().HasMany(g => g.Extenders).WithOne(e => e.MultiheadGroup).OnDelete(DeleteBehavior.Cascade);
             modelBuilder.Entity<MouseGlideSwitchConfiguration>().HasMany(c => c.VirtualMonitors).WithOne(m => m.Configuration).OnDelete(DeleteBehavior.Cascade);
             modelBuilder.Entity<Scenario>().HasMany(s => s.Connections).WithOne().OnDelete(DeleteBehavior.Cascade);
-            modelBuilder.Entity<User>().HasData(new User { Id = 1, Username = "admin", Password = "admin", Role = "UniversalAdmin" });
+            // The password "admin", stored as ASP.NET Core Identity's PasswordHasher hashes a password.
+            modelBuilder.Entity<User>().HasData(new User { Id = 1, Username = "admin", Password = "AQAAAAIAAYagAAAAEHA5FKsxptn9lZ6JRP9FXFoq3jOKCVuQx4ur6kxPatBrNgM8oGPWCEp4b75+2nQjrg==", Role = "UniversalAdmin" });
         }
     }
 }
