@@ -1,4 +1,5 @@
 using Database;
+using KVM.Protocol.Classes.Features;
 using System;
 using System.Linq;
 using System.Net;
@@ -51,6 +52,11 @@ namespace API.Tests
                 Assert.Equal(new ulong[] { 3001, 4001 }, db.VirtualMonitors.OrderBy(m => m.MonitorId).Select(m => m.ExtenderId));
             }
             Assert.Contains("\"ExtenderId\": 4001", backend.Post("Extenders/getMSGConfigs").Body);
+
+            // deactivated monitors sent to one extender leave the configuration's own active
+            MGSConfiguration.UpdateMGSConfiguredMonitor(3001, MGSConfiguration.AllMGSConfigurations.Single(), true, false);
+            Backend.WaitFor(() => backend.Device(3001).MgsSetups[1].VirtualMonitor.active == 0);
+            Assert.All(Configurations().Single().GetProperty("ConfiguredVirtualMonitors").EnumerateArray(), m => Assert.Equal(1, m.GetProperty("active").GetInt32()));
 
             backend.Restart();
             var configuration = Configurations().Single();

@@ -126,7 +126,7 @@ namespace KVM.Protocol.Classes.Features
         public static bool IsExtenderInConfig(BaseKvmExtender extender) => GetMGSConfigurationByExtender(extender) != null;
 
         /// <summary>
-        /// Sends the extender every virtual monitor of the configuration (inactive ones when deactivate).
+        /// Sends the extender every virtual monitor of the configuration (as inactive when deactivate; the configuration keeps its own).
         /// </summary>
         public static void UpdateMGSConfiguredMonitor(ulong extenderId, MGSConfiguration configuration, bool deactivate, bool apply)
         {
@@ -140,7 +140,11 @@ namespace KVM.Protocol.Classes.Features
                 var monitor = configuration.ConfiguredVirtualMonitors[index];
                 if (deactivate)
                 {
-                    monitor.active = 0;
+                    monitor = new VirtualMonitor
+                    {
+                        id = monitor.id, active = 0, X = monitor.X, Y = monitor.Y, W = monitor.W, H = monitor.H, monitor_mac = monitor.monitor_mac,
+                        usb_dst_ip = monitor.usb_dst_ip, HasUsb = monitor.HasUsb, Extender = monitor.Extender, ExtenderId = monitor.ExtenderId
+                    };
                 }
                 KvmProtocol.Send(extender.ExtenderID, extender.CommandFactory.MakeSetRequestMGSSetupCommand((uint)index, monitor, apply, configuration.MgsMulticastAddress), EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
