@@ -70,12 +70,12 @@ namespace API.Tests
         [Fact]
         public void MgsSetupIsSetAndGot()
         {
-            var monitor = new { Id = "201", Index = "201", Active = true, X = 10, Y = 20, Width = 1280, Height = 1024, Monitor_Ip = "127.0.0.1", Usb_Dest_Ip = "127.0.0.1", mgsMulticastAddress = 4009754625u };
+            var monitor = new { Id = "201", Index = "1", Active = true, X = 10, Y = 20, Width = 1280, Height = 1024, Monitor_Ip = "127.0.0.1", Usb_Dest_Ip = "127.0.0.1", mgsMulticastAddress = 4009754625u };
             Assert.Equal(HttpStatusCode.OK, backend.Post("SetRequest/set_request_mgs_setup", monitor).Status);
-            Backend.WaitFor(() => backend.Device(201).MgsSetups.ContainsKey(201));
+            Backend.WaitFor(() => backend.Device(201).MgsSetups.ContainsKey(1));
 
-            Assert.Equal(HttpStatusCode.OK, backend.Get("GetRequest/get_request_mgs_setup?id=201").Status);
-            Assert.Equal(new[] { "201", "1", "10", "20" }, Response(201, "ResponseGetRequestMgsSetup").Take(4));
+            Assert.Equal(HttpStatusCode.OK, backend.Get("GetRequest/get_request_mgs_setup?id=201&index=1").Status);
+            Assert.Equal(new[] { "1", "1", "10", "20" }, Response(201, "ResponseGetRequestMgsSetup").Take(4));
         }
 
         [Fact]

@@ -46,12 +46,12 @@ namespace KVM.Protocol
         public ObservableCollection<BaseKvmExtender> AssociatedExtenders { get; } = new ObservableCollection<BaseKvmExtender>();
 
         /// <summary>
-        /// The inform requests received while APIAdvancedMode is on (enumerated as a snapshot while more arrive).
+        /// The inform requests received while APIAdvancedMode is on (taken out one at a time as they are forwarded).
         /// </summary>
         public ConcurrentQueue<InformRequestBaseCommand> InformRequestForwardList { get; } = new ConcurrentQueue<InformRequestBaseCommand>();
 
         /// <summary>
-        /// The responses received while APIAdvancedMode is on (enumerated as a snapshot while more arrive).
+        /// The responses received while APIAdvancedMode is on (taken out one at a time as they are forwarded).
         /// </summary>
         public ConcurrentQueue<ResponseBaseCommand> ResponseForwardList { get; } = new ConcurrentQueue<ResponseBaseCommand>();
 

@@ -6,7 +6,7 @@ namespace API.Interfaces
     {
         IActionResult GetRequest();
         IActionResult GetRequestDestination(string id);
-        IActionResult GetRequestMGSSetup(string id);
+        IActionResult GetRequestMGSSetup(string id, uint index);
         IActionResult GetRequestMVCSetup(string id, byte index);
         IActionResult GetRequestSetting(string id);
         IActionResult GetRequestStatus(ulong extenderID);

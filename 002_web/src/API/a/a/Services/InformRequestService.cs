@@ -25,7 +25,7 @@ namespace API.Services
 
                 var returnItem = new List<InformRequest>();
 
-                foreach (var e in KvmProtocol.ExtenderManager.InformRequestForwardList)
+                while (KvmProtocol.ExtenderManager.InformRequestForwardList.TryDequeue(out var e))
                 {
                     var item = new InformRequest();
                     item.Paramaters = new List<string>();
@@ -82,8 +82,6 @@ namespace API.Services
                     }
                     returnItem.Add(item);
                 }
-
-                KvmProtocol.ExtenderManager.InformRequestForwardList.Clear();
 
                 var settings = JsonConvert.SerializeObject(returnItem);
 

@@ -46,9 +46,9 @@ namespace API.Controllers
 		}
 
 		[HttpGet("get_request_mgs_setup")]
-		public IActionResult GetRequestMGSSetup([FromQuery] string id)
+		public IActionResult GetRequestMGSSetup([FromQuery] string id, [FromQuery] uint index)
 		{
-			IActionResult result = _getRequestService.GetRequestMGSSetup(id);
+			IActionResult result = _getRequestService.GetRequestMGSSetup(id, index);
 			return result;
 		}
 

@@ -27,7 +27,7 @@ namespace API.Services
             {
                 List<ResponseRequest> responseRequestList = new List<ResponseRequest>();
 
-                foreach (KVM.Protocol.ControlProtocolCommands.Response.ResponseBaseCommand t in KvmProtocol.ExtenderManager.ResponseForwardList)
+                while (KvmProtocol.ExtenderManager.ResponseForwardList.TryDequeue(out KVM.Protocol.ControlProtocolCommands.Response.ResponseBaseCommand t))
                 {
                     ResponseRequest responseRequest = new ResponseRequest();
                     responseRequest.Paramaters = new List<string>();
@@ -117,7 +117,6 @@ namespace API.Services
                     }
                     responseRequestList.Add(responseRequest);
                 }
-                KvmProtocol.ExtenderManager.ResponseForwardList.Clear();
                 var response = JsonConvert.SerializeObject(responseRequestList); ;
                 return new OkObjectResult(response);
             }

@@ -40,7 +40,7 @@ namespace API.Services
             return new OkResult();
         }
 
-        public IActionResult GetRequestMGSSetup(string id)
+        public IActionResult GetRequestMGSSetup(string id, uint index)
         {
             try
             {
@@ -52,7 +52,7 @@ namespace API.Services
                 var setRequest = id;
                 var e = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(setRequest));
 
-                KvmProtocol.Send(e.ExtenderID, e.CommandFactory.MakeGetRequestMGSSetupCommand(Convert.ToUInt32(setRequest)), KVM.Protocol.EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
+                KvmProtocol.Send(e.ExtenderID, e.CommandFactory.MakeGetRequestMGSSetupCommand(index), KVM.Protocol.EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
             catch (Exception e)
             {
