@@ -114,7 +114,7 @@ namespace API.Controllers
 		}
 
 		[HttpPost("rebootExtenders")]
-		public IActionResult ReboteExtenders([FromBody] ExtenderListJson extenderList)
+		public IActionResult RebootExtenders([FromBody] ExtenderListJson extenderList)
 		{
 			IActionResult actionResult = _extenderService.RebootExtenders(extenderList.ExtenderIDs, getUserOfRequest());
 			return actionResult;
@@ -142,9 +142,9 @@ namespace API.Controllers
 		}
 
 		[HttpPost("getMSGConfigs")]
-		public IActionResult GetMSGConfigs()
+		public IActionResult GetMgsConfigs()
 		{
-			IActionResult actionResult = _extenderService.GetMSGConfigs();
+			IActionResult actionResult = _extenderService.GetMgsConfigs();
 			return actionResult;
 		}
 	}

@@ -258,7 +258,7 @@ namespace API.Controllers
 
 			if (_roleBasedService.RemoveUser(id, getUserOfRequest()))
 			{
-				_webSocketService.InformClients(new UserRemoteEvent
+				_webSocketService.InformClients(new UserRemove
 				{
 					UserId = id.ToString()
 				});

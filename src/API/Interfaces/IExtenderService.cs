@@ -28,6 +28,6 @@ namespace API.Interfaces
         IActionResult DeleteById(ulong id, string username);
         IActionResult GetDataBaseName(ulong id);
         IActionResult GetMCGroup();
-        IActionResult GetMSGConfigs();
+        IActionResult GetMgsConfigs();
     }
 }

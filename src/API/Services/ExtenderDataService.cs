@@ -107,7 +107,7 @@ namespace API.Services
         private List<BaseKvmExtender> GetAllExtenders()
         {
             var all = GetAllLocalExtenders();
-            return MappAll(all);
+            return MapAll(all);
         }
 
         public List<Extender> GetAllLocalExtenders()
@@ -136,7 +136,7 @@ namespace API.Services
             return result.ToList();
         }
 
-        private List<BaseKvmExtender> MappAll(List<Extender> list)
+        private List<BaseKvmExtender> MapAll(List<Extender> list)
         {
             var result = new List<BaseKvmExtender>();
             foreach (var extender in list)

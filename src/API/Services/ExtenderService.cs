@@ -708,15 +708,15 @@ namespace API.Services
 			}
 		}
 
-		public IActionResult GetMSGConfigs()
+		public IActionResult GetMgsConfigs()
 		{
-			var configs = new List<msgconfig>();
+			var configs = new List<MgsConfig>();
 			using (var db = new SwitchingManagerContext())
 			{
 				var data = db.MouseGlideSwitchConfigurations.Include(x => x.VirtualMonitors).ToList();
 				foreach (var conf in data)
 				{
-					var newObj = new msgconfig()
+					var newObj = new MgsConfig()
 					{
 						Name = conf.Name,
 						Guid = conf.Guid,
@@ -727,13 +727,13 @@ namespace API.Services
 					var fromProtocol = KvmProtocol.ExtenderManager.AssociatedExtenders.Where(e => extIds.Contains(e.ExtenderID.Value)).ToList();
 					foreach (var ext in fromProtocol)
 					{
-						var item = new debugextender();
+						var item = new DebugExtender();
 						item.ExtenderId = ext.ExtenderID.Value;
 						item.IsRemote = ext.IsRemote;
 						item.USBHIDMode = ext.USBHIDMode;
 						if (ext.VideoPartner != null)
 						{
-							item.VideoPartner = new debugextender()
+							item.VideoPartner = new DebugExtender()
 							{
 								ExtenderId = ext.VideoPartner.ExtenderID.Value,
 								IsRemote = ext.VideoPartner.IsRemote,
@@ -776,22 +776,22 @@ namespace API.Services
 			}
 		}
 
-		public class msgconfig
+		public class MgsConfig
 		{
 			public string Name { get; set; }
 			public Guid Guid { get; set; }
 			public ulong Id { get; set; }
-			public List<debugextender> Extenders { get; set; } = new List<debugextender>();
+			public List<DebugExtender> Extenders { get; set; } = new List<DebugExtender>();
 		}
 
-		public class debugextender
+		public class DebugExtender
 		{
 			public ulong ExtenderId { get; set; }
 			public bool IsRemote { get; set; }
 			public bool ConnectChanelUSBHID { get; set; }
 			public bool ConnectChanelUSB2 { get; set; }
 			public ulong UsbPartnerID { get; set; }
-			public debugextender VideoPartner { get; set; }
+			public DebugExtender VideoPartner { get; set; }
 			public bool USBHIDMode { get; set; }
 		}
 

@@ -83,9 +83,9 @@ namespace API.Services
                     returnItem.Add(item);
                 }
 
-                var settings = JsonConvert.SerializeObject(returnItem);
+                var json = JsonConvert.SerializeObject(returnItem);
 
-                return new OkObjectResult(settings);
+                return new OkObjectResult(json);
             }
             catch (Exception e)
             {

@@ -177,12 +177,12 @@ namespace API.Services
                 return string.Empty;
             }
 
-            string reader;
+            string content;
             using (var fileReader = new System.IO.StreamReader(file))
             {
-                reader = fileReader.ReadToEnd();
+                content = fileReader.ReadToEnd();
             }
-            return reader;
+            return content;
         }
     }
 }

@@ -59,12 +59,12 @@ namespace API.Services
 
                     monCount += 1;
                     extender.DoConnect(kvmExtender);
-                    string chennels = "";
-                    foreach (var chennel in connections.channels)
+                    string channels = "";
+                    foreach (var channel in connections.channels)
                     {
-                        chennels += chennel + " ";
+                        channels += channel + " ";
                     }
-                    Logger.Debug("User: " + username + ", connected " + extender.Id + " to " + kvmExtender.Id + ", involved channels: " + chennels);
+                    Logger.Debug("User: " + username + ", connected " + extender.Id + " to " + kvmExtender.Id + ", involved channels: " + channels);
                 }
             }
             catch (Exception e)
@@ -110,9 +110,9 @@ namespace API.Services
 
                     monCount += 1;
 
-                    foreach (var chennel in connections.channels)
+                    foreach (var channel in connections.channels)
                     {
-                        switch (chennel)
+                        switch (channel)
                         {
                             case "video":
                                 extender.ConnectChanelVideo = true;
@@ -143,12 +143,12 @@ namespace API.Services
 
                     extender.DoConnect(kvmExtender);
 
-                    string chennels = "";
-                    foreach (var chennel in connections.channels)
+                    string channels = "";
+                    foreach (var channel in connections.channels)
                     {
-                        chennels += chennel + " ";
+                        channels += channel + " ";
                     }
-                    Logger.Debug("User: " + username + ", connected(crossover) " + extender.Id + " to " + kvmExtender.Id + ", involved channels: " + chennels);
+                    Logger.Debug("User: " + username + ", connected(crossover) " + extender.Id + " to " + kvmExtender.Id + ", involved channels: " + channels);
                 }
             }
             catch (Exception)

@@ -3,7 +3,7 @@ using API.Interfaces;
 
 namespace API.Services.Payload
 {
-    public class UserRemoteEvent : IMessagePayload
+    public class UserRemove : IMessagePayload
     {
         public string UserId { get; set; }
         [JsonIgnoreAttribute] public string Event => "UserRemove";
