@@ -220,7 +220,7 @@ namespace KVM.Protocol
                     extender.LoggedInUser = login.User;
                     break;
                 case ResponseGetRequestMgsSetup mgs:
-                    mgs.VirtualMonitor.Extender = extender as Classes.Extender.IMouseGlideNSwitchExtender;
+                    mgs.VirtualMonitor.Extender = extender as IMouseGlideNSwitchExtender;
                     break;
             }
             if (GlobalSettings.Current.APIAdvancedMode)

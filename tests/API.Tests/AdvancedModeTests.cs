@@ -14,7 +14,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part H: raw get and set requests, responses and inform requests in API advanced mode.</summary>
+    /// <summary>Raw get and set requests, responses and inform requests in API advanced mode.</summary>
     public class AdvancedModeTests : IClassFixture<AdvancedModeBackend>
     {
         private readonly AdvancedModeBackend backend;

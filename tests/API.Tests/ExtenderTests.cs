@@ -17,7 +17,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part B: extenders and their manager, groups and users.</summary>
+    /// <summary>Extenders and their manager, groups and users.</summary>
     public class ExtenderTests : IClassFixture<ExtenderBackend>
     {
         private readonly ExtenderBackend backend;
@@ -229,7 +229,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part B: an extender that stops answering goes inactive and can then be deleted.</summary>
+    /// <summary>An extender that stops answering goes inactive and can then be deleted.</summary>
     public class InactiveExtenderTests : IClassFixture<InactiveExtenderBackend>
     {
         private readonly InactiveExtenderBackend backend;

@@ -17,7 +17,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part J: database import and export.</summary>
+    /// <summary>Database import and export.</summary>
     public class ImportExportTests : IClassFixture<ImportExportBackend>
     {
         private readonly ImportExportBackend backend;

@@ -15,7 +15,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part E: mouse glide &amp; switch and scalable configurations.</summary>
+    /// <summary>Mouse glide &amp; switch and scalable configurations.</summary>
     public class MgsTests : IClassFixture<MgsBackend>, IDisposable
     {
         private readonly MgsBackend backend;

@@ -15,7 +15,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part D: multihead groups.</summary>
+    /// <summary>Multihead groups.</summary>
     public class MultiheadTests : IClassFixture<MultiheadBackend>, IDisposable
     {
         private readonly MultiheadBackend backend;

@@ -18,7 +18,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part A: program, settings, licences, users.</summary>
+    /// <summary>Program, settings, licences, users.</summary>
     public class ProgramTests : IClassFixture<ProgramBackend>
     {
         private readonly ProgramBackend backend;

@@ -14,7 +14,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part F: scenarios.</summary>
+    /// <summary>Scenarios.</summary>
     public class ScenarioTests : IClassFixture<ScenarioBackend>
     {
         private readonly ScenarioBackend backend;

@@ -15,7 +15,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part C: switching, multiview, sessions, switch test.</summary>
+    /// <summary>Switching, multiview, sessions, switch test.</summary>
     public class SwitchingTests : IClassFixture<SwitchingBackend>, IDisposable
     {
         private readonly SwitchingBackend backend;

@@ -14,7 +14,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part I: firmware update.</summary>
+    /// <summary>Firmware update.</summary>
     public class UpdateTests : IClassFixture<UpdateBackend>
     {
         /// <summary>Firmware 2.1.3: its version in its first four bytes.</summary>

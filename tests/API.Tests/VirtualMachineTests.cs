@@ -15,7 +15,7 @@ namespace API.Tests
         }
     }
 
-    /// <summary>Part G: virtual machines.</summary>
+    /// <summary>Virtual machines.</summary>
     public class VirtualMachineTests : IClassFixture<VirtualMachineBackend>
     {
         private readonly VirtualMachineBackend backend;

@@ -162,9 +162,9 @@ namespace API.Services
 				{
 					string name = setting.Name;
 					string value = setting.Value.ToString();
-					if ((item.GetType().GetProperty(name) ?? null) != null)
+					if (item.GetType().GetProperty(name) != null)
 					{
-						PropertyInfo thisItemProperty = item.GetType().GetProperty(name) ?? null;
+						PropertyInfo thisItemProperty = item.GetType().GetProperty(name);
 
 						if (thisItemProperty.Name == "DDC" || thisItemProperty.Name == "DDC1")
 						{
@@ -408,7 +408,7 @@ namespace API.Services
 
 				foreach (string propertyName in propertyNames)
 				{
-					PropertyInfo property = extender.GetType().GetProperty(propertyName) ?? null;
+					PropertyInfo property = extender.GetType().GetProperty(propertyName);
 					if (property != null)
 					{
 						object value;

@@ -26,8 +26,7 @@ namespace API.Services
                     return new ConflictObjectResult("ApiAdvancedmode is disabled");
                 }
 
-                var setRequest = id;
-                var e = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(setRequest));
+                var e = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(id));
 
                 KvmProtocol.Send(e.ExtenderID, e.CommandFactory.MakeGetRequestDestinationCommand(KVM.Protocol.EnumCollection.DestinationChannel.Unknown), KVM.Protocol.EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
@@ -49,8 +48,7 @@ namespace API.Services
                     return new ConflictObjectResult("ApiAdvancedmode is disabled");
                 }
 
-                var setRequest = id;
-                var e = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(setRequest));
+                var e = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(id));
 
                 KvmProtocol.Send(e.ExtenderID, e.CommandFactory.MakeGetRequestMGSSetupCommand(index), KVM.Protocol.EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
@@ -72,8 +70,7 @@ namespace API.Services
                     return new ConflictObjectResult("ApiAdvancedmode is disabled");
                 }
 
-                var setRequest = id;
-                var e = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(setRequest));
+                var e = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(id));
 
                 KvmProtocol.Send(e.ExtenderID, e.CommandFactory.MakeGetRequestMVCSetupCommand(index), KVM.Protocol.EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }

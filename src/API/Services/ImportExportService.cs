@@ -39,7 +39,7 @@ namespace API.Services
             DirectoryInfo tempDir = Directory.CreateDirectory(Path.Combine(absPath, "temp")); // Path name string
             var tempName = AddTimeStamp("switching_manager.db");
             var fileName = Path.Combine(absPath, "switching_manager.db");
-            var destFile = Path.Combine(backupDir.FullName, tempName); ;
+            var destFile = Path.Combine(backupDir.FullName, tempName);
 
             MultiheadGroup.ClearAllConfigurations();
             MGSConfiguration.ClearAllConfigurations();

@@ -117,7 +117,7 @@ namespace API.Services
                     }
                     responseRequestList.Add(responseRequest);
                 }
-                var response = JsonConvert.SerializeObject(responseRequestList); ;
+                var response = JsonConvert.SerializeObject(responseRequestList);
                 return new OkObjectResult(response);
             }
             catch (System.Exception err)

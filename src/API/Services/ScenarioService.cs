@@ -35,17 +35,17 @@ namespace API.Services
                 var result = KvmExtenderManager.ScenarioManager.ApplyScenario(id);
                 switch (result)
                 {
-                    case (int)StatusCodes.Status200OK:
+                    case StatusCodes.Status200OK:
                         return new OkResult();
 
-                    case (int)StatusCodes.Status404NotFound:
+                    case StatusCodes.Status404NotFound:
                         return new NotFoundObjectResult($"No scenario with id {id} found");
 
-                    case (int)StatusCodes.Status500InternalServerError:
-                        return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                    case StatusCodes.Status500InternalServerError:
+                        return new StatusCodeResult(StatusCodes.Status500InternalServerError);
 
                     default:
-                        return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                        return new StatusCodeResult(StatusCodes.Status500InternalServerError);
                 }
             }
             catch (Exception e)
@@ -53,7 +53,7 @@ namespace API.Services
                 Logger.Error("Error while applying scenario!");
                 Logger.Error("The following exception was thrown " + e.Message);
                 Logger.Error("with the following stacktrace " + e.StackTrace);
-                return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                return new StatusCodeResult(StatusCodes.Status500InternalServerError);
             }
         }
 
@@ -79,7 +79,7 @@ namespace API.Services
                 Logger.Error("Error while getting scenario!");
                 Logger.Error("The following exception was thrown " + e.Message);
                 Logger.Error("with the following stacktrace " + e.StackTrace);
-                return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                return new StatusCodeResult(StatusCodes.Status500InternalServerError);
             }
         }
 
@@ -90,24 +90,24 @@ namespace API.Services
                 var result = KvmExtenderManager.ScenarioManager.DeleteScenario(id);
                 switch (result)
                 {
-                    case (int)StatusCodes.Status200OK:
+                    case StatusCodes.Status200OK:
                         return new OkResult();
 
-                    case (int)StatusCodes.Status404NotFound:
+                    case StatusCodes.Status404NotFound:
                         return new NotFoundObjectResult($"No scenario with id {id} found");
 
-                    case (int)StatusCodes.Status500InternalServerError:
-                        return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                    case StatusCodes.Status500InternalServerError:
+                        return new StatusCodeResult(StatusCodes.Status500InternalServerError);
 
                     default:
-                        return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                        return new StatusCodeResult(StatusCodes.Status500InternalServerError);
                 }
             }
             catch (Exception e)
             {
                 Logger.Error("Scenario DeleteFromDatabase error");
                 Logger.Error(e.Message);
-                return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                return new StatusCodeResult(StatusCodes.Status500InternalServerError);
             }
         }
 
@@ -124,24 +124,24 @@ namespace API.Services
                 var result = KvmExtenderManager.ScenarioManager.SaveActualScenario(name, userID);
                 switch (result)
                 {
-                    case (int)StatusCodes.Status200OK:
+                    case StatusCodes.Status200OK:
                         return new OkResult();
 
-                    case (int)StatusCodes.Status409Conflict:
+                    case StatusCodes.Status409Conflict:
                         return new ConflictObjectResult("Scenario name already exists");
 
-                    case (int)StatusCodes.Status500InternalServerError:
-                        return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                    case StatusCodes.Status500InternalServerError:
+                        return new StatusCodeResult(StatusCodes.Status500InternalServerError);
 
                     default:
-                        return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                        return new StatusCodeResult(StatusCodes.Status500InternalServerError);
                 }
             }
             catch (Exception e)
             {
                 Logger.Error("Scenario save in database error");
                 Logger.Error(e.Message);
-                return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                return new StatusCodeResult(StatusCodes.Status500InternalServerError);
             }
         }
 
@@ -153,24 +153,24 @@ namespace API.Services
                 var result = KvmExtenderManager.ScenarioManager.SaveSubScenario(scenario, userID);
                 switch (result)
                 {
-                    case (int)StatusCodes.Status200OK:
+                    case StatusCodes.Status200OK:
                         return new OkResult();
 
-                    case (int)StatusCodes.Status409Conflict:
+                    case StatusCodes.Status409Conflict:
                         return new ConflictObjectResult("Scenario name already exists");
 
-                    case (int)StatusCodes.Status500InternalServerError:
-                        return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                    case StatusCodes.Status500InternalServerError:
+                        return new StatusCodeResult(StatusCodes.Status500InternalServerError);
 
                     default:
-                        return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                        return new StatusCodeResult(StatusCodes.Status500InternalServerError);
                 }
             }
             catch (Exception e)
             {
                 Logger.Error("Scenario save in database error");
                 Logger.Error(e.Message);
-                return new StatusCodeResult((int)StatusCodes.Status500InternalServerError);
+                return new StatusCodeResult(StatusCodes.Status500InternalServerError);
             }
         }
     }

@@ -51,7 +51,7 @@ namespace API.Services
                                                                        IPAddress.Parse(setRequest.Dest_Ip)
                                                                        .GetAddressBytes(), 0),
                                                                        (EnumCollection.DestinationChannel)Convert.ToUInt32(setRequest.Channel)),
-                                 (EnumCollection.UDPPort)50000);
+                                 EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
             catch (Exception e)
             {
@@ -87,7 +87,7 @@ namespace API.Services
                                     .CommandFactory
                                         .MakeSetRequestLoginCommand(setRequest.IsLoggedIn,
                                                                     setRequest.Username),
-                                 (EnumCollection.UDPPort)50000);
+                                 EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
             catch (Exception e)
             {
@@ -134,7 +134,7 @@ namespace API.Services
                                     .CommandFactory
                                         .MakeSetRequestMGSSetupCommand(Convert.ToUInt32(setRequest.Index),
                                                                         monitor, true, setRequest.mgsMulticastAddress),
-                                 (EnumCollection.UDPPort)50000);
+                                 EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
             catch (Exception e)
             {
@@ -172,7 +172,7 @@ namespace API.Services
                 KvmProtocol.Send(extender.ExtenderID,
                                 extender
                                     .CommandFactory
-                                        .MakeSetRequestMVCSetupCommand(id,videoIp,usbIp), (EnumCollection.UDPPort)50000);
+                                        .MakeSetRequestMVCSetupCommand(id,videoIp,usbIp), EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
             catch (Exception e)
             {
@@ -210,7 +210,7 @@ namespace API.Services
                                                     .CommandFactory
                                                     .MakeSetRequestSettingCommand(setRequest.Key,
                                                                                  (UvxGeneralSettingsDataType)Convert.ToUInt32(setRequest.Type),
-                                                                                 value), (EnumCollection.UDPPort)50000);
+                                                                                 value), EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
             catch (Exception e)
             {
@@ -252,7 +252,7 @@ namespace API.Services
                                                                         length, new string[] { setRequest.Name },
                                                                         Convert.ToInt32(setRequest.Length),
                                                                         null);
-                KvmProtocol.Send(extender.ExtenderID, command, (EnumCollection.UDPPort)50000);
+                KvmProtocol.Send(extender.ExtenderID, command, EnumCollection.UDPPort.SWITCHING_MANAGER_SEND_UNICAST);
             }
             catch (Exception e)
             {

@@ -15,7 +15,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using ILog = log4net.ILog;
 
 namespace API.Services
 {

@@ -55,7 +55,7 @@ namespace API.Services
 
                     if(entry.SavedVersion != 0)
                     {
-                        extenderStatus.SavedFirmwareVersion = $"{entry.SavedVersion >> 24}.{(entry.SavedVersion >> 12) & 0xFFF}.{(entry.SavedVersion >> 1) & 0x7FF} {((entry.SavedVersion & 0x1) == 1 ? "Test" : "")}".TrimEnd();;
+                        extenderStatus.SavedFirmwareVersion = $"{entry.SavedVersion >> 24}.{(entry.SavedVersion >> 12) & 0xFFF}.{(entry.SavedVersion >> 1) & 0x7FF} {((entry.SavedVersion & 0x1) == 1 ? "Test" : "")}".TrimEnd();
                     }
                     else
                     {

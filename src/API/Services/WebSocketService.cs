@@ -117,11 +117,9 @@ namespace API.Services
         {
             await Task.Run(() =>
             {
-                int counter = 0;
                 while (Protocol.KvmProtocol.ExtenderManager == null)
                 {
                     Thread.Sleep(10);
-                    counter++;
                 }
                 if (Protocol.KvmProtocol.ExtenderManager != null)
                 {
@@ -189,7 +187,7 @@ namespace API.Services
         {
             InformClients(new ExtenderStatusChanged()
             {
-                ExtenderId = ((Protocol.Classes.Extender.BaseKvmExtender)sender).Id.ToString()
+                ExtenderId = ((Protocol.Classes.Extender.BaseKvmExtender)sender).Id
             });
         }
 
@@ -197,7 +195,7 @@ namespace API.Services
         {
             InformClients(new ExtenderSettings()
             {
-                ExtenderId = ((Protocol.Classes.Extender.BaseKvmExtender)sender).Id.ToString()
+                ExtenderId = ((Protocol.Classes.Extender.BaseKvmExtender)sender).Id
             });
         }
 
@@ -223,7 +221,7 @@ namespace API.Services
         {
             InformClients(new ExtenderHealthStatusChanged()
             {
-                ExtenderId = ((Protocol.Classes.Extender.BaseKvmExtender)sender).Id.ToString()
+                ExtenderId = ((Protocol.Classes.Extender.BaseKvmExtender)sender).Id
             });
         }
 
