@@ -133,7 +133,7 @@ namespace API.Services
                 }
             }
 
-            return result.ToList();
+            return result;
         }
 
         private List<BaseKvmExtender> MapAll(List<Extender> list)

@@ -27,7 +27,7 @@ namespace API.Services
 
 		public ExtenderService(IExtenderDataService extenderDataService)
 		{
-			this.extenderDataService = extenderDataService ?? throw new ArgumentNullException(nameof(IExtenderDataService));
+			this.extenderDataService = extenderDataService ?? throw new ArgumentNullException(nameof(extenderDataService));
 		}
 
 		public ExtenderService()

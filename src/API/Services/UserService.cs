@@ -55,8 +55,7 @@ namespace API.Services
                 }
             }
             // return null if user not found
-            AuthenticateResponse user = null;
-            user = AuthenticateAD(userToAuthenticate);
+            AuthenticateResponse user = AuthenticateAD(userToAuthenticate);
             if (user == null)
             {
                 user = AuthenticateFromDatabase(userToAuthenticate);
