@@ -203,6 +203,10 @@ namespace API.Controllers
 		[HttpPost("editUser")]
 		public IActionResult EditUser([FromBody] User user)
 		{	
+			if (_roleBasedService.GetUserByID(user.Id) == null)
+			{
+				return NotFound();
+			}
 			if(_roleBasedService.GetUserByID(user.Id)?.Username == "admin" && user.Role != "UniversalAdmin")
 			{
 				return new ContentResult() { StatusCode = StatusCodes.Status405MethodNotAllowed, Content = "Not allowed to change role of: admin" };

@@ -15,7 +15,7 @@ namespace API.Helpers
 
         public override void OnActionExecuted(ActionExecutedContext context)
         {
-            _logger.Fatal(Environment.NewLine + "Response: " + context.HttpContext.Request.Method + ", " + $"{context.Result.ToString().Split('.').Last()}");
+            _logger.Fatal(Environment.NewLine + "Response: " + context.HttpContext.Request.Method + ", " + $"{context.Result?.ToString().Split('.').Last()}");
             base.OnActionExecuted(context);
         }
         public string GetFormatedDate()

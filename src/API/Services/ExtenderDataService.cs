@@ -52,7 +52,10 @@ namespace API.Services
                 if (result != null)
                 {
                     context.Extenders.Remove(result);
-                    context.Settings.Remove(result.Settings);
+                    if (result.Settings != null)
+                    {
+                        context.Settings.Remove(result.Settings);
+                    }
 
                     RemoveFromGroup(context.Groups.Include(e => e.Extenders).ToList(), extenderId);
 

@@ -106,6 +106,7 @@ namespace API.Services
 									{
 										multiheadGroup.Extenders.Remove(extender);
 										MultiheadGroup.DeleteExtenderIndicesFromDatabase(extender, multiheadGroup);
+										extender.MultiheadGroup = null;
 										continue;
 									}
 								}
@@ -187,7 +188,7 @@ namespace API.Services
 								case TypeCode.UInt16:
 								case TypeCode.UInt32:
 								case TypeCode.UInt64:
-									thisItemProperty.SetValue(item, uint.Parse(value));
+									thisItemProperty.SetValue(item, Convert.ChangeType(uint.Parse(value), thisItemProperty.PropertyType));
 									break;
 
 								case TypeCode.Boolean:
@@ -682,7 +683,7 @@ namespace API.Services
 				var gaps = new List<uint>();
 				ids.Sort();
 				uint startId = ids.Count > 0 ? ids[0] : 0;
-				foreach (uint id in ids)
+				while (startId < ids.LastOrDefault())
 				{
 					if (!ids.Contains(startId))
 					{

@@ -73,7 +73,7 @@ namespace API.Services
                 File.Copy(destFile, fileName, true);
                 MGSConfiguration.LoadAllFromDatabase();
                 MultiheadGroup.LoadAllFromDatabase();
-                File.Delete(absPath + tempName);
+                File.Delete(destFile);
                 Directory.Delete(tempDir.ToString(), true);
 
                 return new BadRequestObjectResult("Invalid database file!");

@@ -79,6 +79,12 @@ namespace API.Services
 
                     }
                 }
+                var runtimeGroup = Authority.GetGroups().Where(x => x.Id == -id).FirstOrDefault();
+
+                if (runtimeGroup != null)
+                {
+                    runtimeGroup.Name = newName;
+                }
             }
         }
 
@@ -191,9 +197,9 @@ namespace API.Services
                             logResult = logResult + " " + extenderResult.Id;
                         }
                     }
+                    _logger.Debug("User: " + username + ", assigned the following Extenders: " + logResult + ", to Group: " + resultSet.Name);
+                    context.SaveChanges();
                 }
-                _logger.Debug("User: " + username + ", assigned the following Extenders: " + logResult + ", to Group: " + resultSet.Name);
-                context.SaveChanges();
             }
 
             var runtimeGroupResult = Authority.GetGroups().Where(x => x.Id == -groupID).FirstOrDefault();
@@ -480,8 +486,8 @@ namespace API.Services
 
                 if (groupAdminResult != null && groupAdminResult.Role == "GroupAdmin")
                 {
-                    var groupAdminGroup = groupAdminResult.Groups.ElementAt(0);
-                    result = result.Where(x => x.Groups.Count > 0 && x.Groups.ElementAt(0).Id == groupAdminGroup.Id).ToList();
+                    var groupAdminGroup = groupAdminResult.Groups.ElementAtOrDefault(0);
+                    result = result.Where(x => x.Groups.Count > 0 && x.Groups.ElementAt(0).Id == groupAdminGroup?.Id).ToList();
                 }
               
                 response = Mapper.Map<List<User>>(result);

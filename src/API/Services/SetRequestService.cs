@@ -194,6 +194,10 @@ namespace API.Services
                 }
 
                 object value = GetValidObject(setRequest);
+                if (value is IActionResult)
+                {
+                    return (IActionResult)value;
+                }
 
                 BaseKvmExtender extender = KvmProtocol
                                             .ExtenderManager

@@ -48,6 +48,7 @@ namespace API.Services
                     if (kvmExtender == null)
                     {
                         Logger.Error("Extender object is null. Should not be.");
+                        monCount += 1;
                         continue;
                     }
 
@@ -100,6 +101,12 @@ namespace API.Services
 
                     BaseKvmExtender kvmExtender =
                         KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(entry));
+                    if (kvmExtender == null)
+                    {
+                        Logger.Error("Extender object is null. Should not be.");
+                        monCount += 1;
+                        continue;
+                    }
                     SetChannelsFalse(kvmExtender);
 
                     if (connections.monitorIds != null && connections.monitorIds.Length == connections.destinationIds.Length && !connections.monitorIds[monCount].Equals("") && kvmExtender.IsMultiviewSupported)
@@ -162,6 +169,10 @@ namespace API.Services
         public IActionResult DeleteMgsConfig(string mgsId, string username)
         {
             MGSConfiguration config = MGSConfiguration.AllMGSConfigurations.FirstOrDefault(x => x.ID.ToString().Equals(mgsId));
+            if (config == null)
+            {
+                return new NotFoundResult();
+            }
             MGSConfiguration.DeleteMGSConfiguration(config, true);
             Logger.Debug("User: " + username + ", deleted mgs " + config.Name);
 
@@ -368,7 +379,7 @@ namespace API.Services
         public IActionResult ConnectGwToVirtualMachine(string extenderId, string virtualMachineName, string username)
         {
             BaseKvmExtender gw = KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x => x.ExtenderID.Value.ToString().Equals(extenderId));
-            if (gw == null)
+            if (!(gw is BaseFlexKvmExtender))
             {
                 Logger.Error("ExtenderId was null");
                 return new NotFoundResult();
@@ -397,7 +408,7 @@ namespace API.Services
                 Logger.Error("VirtualMachine was null");
                 return new NotFoundResult();
             }
-            Logger.Debug("User: " + username + ", disconnected Gateway " + vm.Gateway.Id + " from virtual machine " + vm.VirtualMachineCredentials.Name);
+            Logger.Debug("User: " + username + ", disconnected Gateway " + vm.Gateway?.Id + " from virtual machine " + vm.VirtualMachineCredentials.Name);
             VirtualMachineManager.DisconnectGwAndVirtualMachine(vm.VirtualMachineCredentials.Name);
             return new OkResult();
 
@@ -558,8 +569,8 @@ namespace API.Services
         public IActionResult DisconnectAllVirtualMonitors(string extenderID, string username)
         {
             var mvExtender =
-                (BaseUVXKvmExtender)KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x =>
-                    x.ExtenderID.Value.ToString().Equals(extenderID));
+                KvmProtocol.ExtenderManager.AssociatedExtenders.FirstOrDefault(x =>
+                    x.ExtenderID.Value.ToString().Equals(extenderID)) as BaseUVXKvmExtender;
             if (mvExtender != null)
             {
                 mvExtender.DisconnectAllMvMonitors(true);

@@ -142,6 +142,10 @@ namespace API.Services
             }
 
             KVM.Protocol.PermissionSystem.User user = Authority.GetUsers().FirstOrDefault(x => x.Id == uint.Parse(jsonUser.id));
+            if (user == null)
+            {
+                return new NotFoundResult();
+            }
             user.AllowedExtenders.Clear();
 
             List<BaseKvmExtender> kvmExtenders = new List<BaseKvmExtender>();
@@ -168,6 +172,10 @@ namespace API.Services
             }
 
             KVM.Protocol.PermissionSystem.User user = Authority.GetUsers().FirstOrDefault(x => x.Id == uint.Parse(jsonUser.id));
+            if (user == null)
+            {
+                return new NotFoundResult();
+            }
             user.FavoriteExtenders.Clear();
 
             List<BaseKvmExtender> kvmExtenders = new List<BaseKvmExtender>();
