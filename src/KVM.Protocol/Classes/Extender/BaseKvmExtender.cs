@@ -219,6 +219,7 @@ namespace KVM.Protocol.Classes.Extender
             if (VideoPartner is BaseKvmExtender old && old != local)
             {
                 Leave(old);
+                UsbPartnerID = default;
             }
             VideoPartner = local;
             local.VideoPartner = this;
@@ -361,14 +362,15 @@ namespace KVM.Protocol.Classes.Extender
             return Task.Run(() =>
             {
                 byte[] data = update.Data ?? Array.Empty<byte>();
+                bool sent = true;
                 for (int offset = 0; offset < data.Length; offset += UpdatePieceSize)
                 {
                     byte[] piece = data[offset..Math.Min(offset + UpdatePieceSize, data.Length)];
-                    Send(new SetRequestUpdateDataCommand { Offset = (uint)offset, Total = (uint)data.Length, Data = piece });
+                    sent &= Send(new SetRequestUpdateDataCommand { Offset = (uint)offset, Total = (uint)data.Length, Data = piece });
                     UpdateInfoMessage = $"Transferring {100 * (offset + piece.Length) / data.Length}%";
                     Thread.Sleep(1);
                 }
-                bool sent = Send(new SetRequestUpdateFinishCommand { Activate = activate });
+                sent &= Send(new SetRequestUpdateFinishCommand { Activate = activate });
                 UpdateStatus = !sent ? UpdateStatus.Failed : activate ? UpdateStatus.Activated : UpdateStatus.Saved;
                 UpdateInfoMessage = null;
             });
