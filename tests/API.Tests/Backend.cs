@@ -31,7 +31,7 @@ namespace API.Tests
     public class Backend : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "kvm-tests-" + Guid.NewGuid());
-        public readonly StringWriter StubLog = new StringWriter();
+        public readonly StringWriter StubLog = new LockedStringWriter();
 
         public Backend(string settingsJson, params string[] extenders)
         {
@@ -159,6 +159,20 @@ namespace API.Tests
             var buffer = new byte[8192];
             var result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), new CancellationTokenSource(10000).Token).Result;
             return Encoding.ASCII.GetString(buffer, 0, result.Count);
+        }
+
+        /// <summary>
+        /// The stand-in writes its log under a lock on it: the log is read under the same lock.
+        /// </summary>
+        private class LockedStringWriter : StringWriter
+        {
+            public override string ToString()
+            {
+                lock (this)
+                {
+                    return base.ToString();
+                }
+            }
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 10)
