@@ -203,11 +203,12 @@ namespace API.Controllers
 		[HttpPost("editUser")]
 		public IActionResult EditUser([FromBody] User user)
 		{	
-			if (_roleBasedService.GetUserByID(user.Id) == null)
+			User storedUser = _roleBasedService.GetUserByID(user.Id);
+			if (storedUser == null)
 			{
 				return NotFound();
 			}
-			if(_roleBasedService.GetUserByID(user.Id)?.Username == "admin" && user.Role != "UniversalAdmin")
+			if(storedUser.Username == "admin" && user.Role != "UniversalAdmin")
 			{
 				return new ContentResult() { StatusCode = StatusCodes.Status405MethodNotAllowed, Content = "Not allowed to change role of: admin" };
 			}
